@@ -1,0 +1,8 @@
+namespace EvvaDex.Core.Catalogue;
+
+public enum AlbumGroupSource
+{
+	EmbeddedTags,
+	FolderFallback,
+	SingleTrack
+}

@@ -1,0 +1,6 @@
+namespace EvvaDex.Core.Catalogue;
+
+public interface IAudioMetadataReader
+{
+    AudioMetadata Read(string audioFilePath);
+}

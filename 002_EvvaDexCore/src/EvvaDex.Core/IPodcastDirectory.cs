@@ -1,0 +1,6 @@
+namespace EvvaDex.Core;
+
+public interface IPodcastDirectory
+{
+	Task<IReadOnlyList<PodcastDiscovery>> SearchAsync(string term, CancellationToken token);
+}

@@ -1,0 +1,25 @@
+namespace EvvaDex.Core.Licensing;
+
+public enum LicenceSessionStatus
+{
+	NotActivated,
+	TrialActive,
+	PaidActive,
+	TrialExpired,
+	ClockChanged,
+	InvalidLicence,
+	RecoveryRequired,
+	StorageUnavailable,
+	Busy,
+	DeactivationPending,
+	Deactivated
+}
+
+public enum LicenceValidationStatus
+{
+	Valid,
+	Invalid,
+	WrongComputer,
+	Expired,
+	ClockChanged
+}

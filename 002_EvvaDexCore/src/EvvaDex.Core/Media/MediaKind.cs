@@ -1,0 +1,8 @@
+namespace EvvaDex.Core.Media;
+
+public enum MediaKind
+{
+	Audio,
+	Video,
+	Karaoke
+}

@@ -1,0 +1,12 @@
+namespace EvvaDex.Core.Playback;
+
+public enum PlaybackState
+{
+	Empty,
+	Loading,
+	Playing,
+	Paused,
+	Stopped,
+	Ended,
+	Error
+}

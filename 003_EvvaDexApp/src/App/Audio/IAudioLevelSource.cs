@@ -1,0 +1,7 @@
+namespace EvvaDex.App;
+
+public interface IAudioLevelSource : IDisposable
+{
+    void Rebind(string deviceIdentifier);
+    float Poll();
+}

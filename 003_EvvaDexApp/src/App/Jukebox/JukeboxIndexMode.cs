@@ -1,0 +1,8 @@
+namespace EvvaDex.App;
+
+public enum JukeboxIndexMode
+{
+    Alphabetical = 0,
+    Genre = 1,
+    Playlists = 2
+}

@@ -1,0 +1,7 @@
+namespace EvvaDex.App;
+
+public enum KaraokeRequestValidation
+{
+    Valid = 0,
+    NotKaraoke = 1
+}

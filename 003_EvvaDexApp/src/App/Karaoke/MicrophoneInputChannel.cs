@@ -1,0 +1,8 @@
+namespace EvvaDex.App;
+
+public enum MicrophoneInputChannel
+{
+    MonoMix = 0,
+    Left = 1,
+    Right = 2
+}
