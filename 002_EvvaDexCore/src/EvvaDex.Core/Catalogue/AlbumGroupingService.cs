@@ -27,7 +27,7 @@ public sealed partial class AlbumGroupingService
         ArgumentNullException.ThrowIfNull(catalogue);
 
         var tracks = catalogue
-            .Where(item => item.Kind == MediaItemKind.LocalTrack && item.IsAvailable)
+            .Where(item => item.Kind == MediaKind.Audio && item.IsAvailable)
             .Select(item => new TrackDescriptor(item, GetFolderFamily(item.FilePath)))
             .ToArray();
 

@@ -78,7 +78,7 @@ public sealed class FileSystemMediaCatalogueScanner : IMediaCatalogueScanner
                 Title: TitleFromPath(audioFile),
                 FilePath: audioFile,
                 Kind: MediaKind.Karaoke,
-                CdgPath: cdgFile));
+                CompanionFilePath: cdgFile));
         }
 
         foreach (var file in files)

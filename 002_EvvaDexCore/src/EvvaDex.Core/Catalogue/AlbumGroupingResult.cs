@@ -1,0 +1,3 @@
+namespace EvvaDex.Core.Catalogue;
+
+public sealed record AlbumGroupingResult(IReadOnlyList<AlbumGroup> Groups);
