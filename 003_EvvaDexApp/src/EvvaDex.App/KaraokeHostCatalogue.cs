@@ -13,7 +13,10 @@ public sealed record KaraokeSongRow(MediaItem Media, string Title, string Artist
 
 /// <summary>A compact row in the visible Karaoke rotation, sing-next port, and “Up next” list.</summary>
 /// <returns>An immutable display row whose ordinal is independent of the hidden master queue.</returns>
-public sealed record KaraokeRotationRow(Guid Id, int Number, string Singer, string Title, string Artist, bool IsKaraoke);
+public sealed record KaraokeRotationRow(Guid Id, int Number, string Singer, string Title, string Artist, bool IsKaraoke)
+{
+    public string DisplayText => $"{Number}. {Singer}  ·  {Title} — {Artist}";
+}
 
 /// <summary>Host-local layout persisted with Karaoke mode while masters retain their normal geometry.</summary>
 /// <returns>A record with independently adjustable column and row divisions.</returns>

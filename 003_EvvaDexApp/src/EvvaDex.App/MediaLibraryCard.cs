@@ -37,7 +37,7 @@ public sealed class MediaLibraryCard : IJukeboxArtworkCard, INotifyPropertyChang
 
     public string KindLabel => Media.Kind switch
     {
-        MediaKind.Music => "Music",
+        MediaKind.Audio => "Music",
         MediaKind.Video => "Video",
         MediaKind.Karaoke => "Karaoke",
         _ => "Media"

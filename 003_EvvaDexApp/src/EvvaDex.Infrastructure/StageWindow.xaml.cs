@@ -50,9 +50,7 @@ public partial class StageWindow : Window
 
         _stageMedia = LibVlcMediaFactory.Create(
             _libVlc,
-            item,
-            hardwareDecoding: true,
-            noDvdMenus: false);
+            item);
 
         PrepareVideoSurface();
         _stagePlayer.Media = _stageMedia;

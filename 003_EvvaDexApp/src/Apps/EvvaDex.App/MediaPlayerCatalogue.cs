@@ -31,11 +31,11 @@ public static class MediaPlayerCatalogue
         var order = sort?.Trim().ToLowerInvariant();
 
         var matches = catalogue
-            .Where(media => media.Kind is MediaKind.Music or MediaKind.Video)
+            .Where(media => media.Kind is MediaKind.Audio or MediaKind.Video)
             .Where(media => showMissing || media.IsAvailable)
             .Where(media => selectedKind switch
             {
-                "music" => media.Kind == MediaKind.Music,
+                "music" => media.Kind == MediaKind.Audio,
                 "video" => media.Kind == MediaKind.Video,
                 _ => true
             })
@@ -59,7 +59,7 @@ public static class MediaPlayerCatalogue
     internal static (string Title, string Artist, string Album) Describe(MediaItem media)
     {
         var fallback = FirstUseful(media.Title, Path.GetFileNameWithoutExtension(media.FilePath), "Untitled");
-        var parsed = media.Kind == MediaKind.Music ? JukeboxBrowseText.Parse(fallback) : null;
+        var parsed = media.Kind == MediaKind.Audio ? JukeboxBrowseText.Parse(fallback) : null;
         return (
             FirstUseful(media.TaggedTitle, parsed?.SongTitle, fallback),
             FirstUseful(media.Artist, parsed?.Artist),

@@ -67,7 +67,7 @@ public partial class LibraryFoldersWindow : Window
             var items = await Task.Run(() => _scanner.Scan(folderDialog.FolderName));
             await Task.Run(() => _store.SaveScan(folderDialog.FolderName, items));
 
-            var musicCount = items.Count(item => item.Kind == MediaKind.Music);
+            var musicCount = items.Count(item => item.Kind == MediaKind.Audio);
             CatalogueChanged = true;
             ResultMessage = musicCount == 0
                 ? $"Saved {folderDialog.FolderName}, but found no music tracks for Jukebox Mode. Media files were not changed."

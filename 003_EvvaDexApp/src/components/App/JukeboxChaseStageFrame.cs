@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using EvvaDex.Infrastructure.Lighting;
 
 namespace EvvaDex.App;
 

@@ -35,7 +35,7 @@ public static class JukeboxPlaybackPanelPresenter
         ArgumentNullException.ThrowIfNull(waitingQueue);
 
         var hasCurrent = currentItem is not null && (isPlaying || isPaused);
-        var currentDisplay = currentItem is null ? null : GetDisplay(currentItem);
+        (string Title, string Artist)? currentDisplay = currentItem is null ? null : GetDisplay(currentItem);
 
         var currentTitle = hasCurrent
             ? currentDisplay!.Value.Title

@@ -20,7 +20,7 @@ public partial class QuickSetupWindow : Window
     {
         _actions = actions;
         InitializeComponent();
-        ModeSelector.SelectedIndex = (int)initialMode;
+        ModeSelector.SelectedItem = ModeSelector.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag as string == initialMode.ToString());
         RefreshSnapshot();
         _initializing = false;
         UpdatePage();

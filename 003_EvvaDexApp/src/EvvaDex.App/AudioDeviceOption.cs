@@ -1,0 +1,6 @@
+namespace EvvaDex.App;
+
+public sealed record AudioDeviceOption(string? DeviceIdentifier, string Description)
+{
+    public override string ToString() => Description;
+}
