@@ -384,7 +384,7 @@ public partial class IptvView : UserControl
         {
             if (ReferenceEquals(_loading, operation)) ConnectionStatus.Text = "Refresh cancelled · previous channels retained";
         }
-        catch (Exception exception) when (exception is IOException or HttpRequestException or UnauthorizedAccessException or ArgumentException or JsonException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or HttpRequestException or UnauthorizedAccessException or ArgumentException or JsonException or InvalidOperationException or InvalidDataException)
         {
             ConnectionStatus.Text = "Could not refresh · previous channels retained. Try Refresh Channels.";
         }
@@ -563,7 +563,7 @@ public partial class IptvView : UserControl
             SourceStatus.Text = $"{_rows.Count:N0} entries · " + (remember ? $"Login protected on this Windows account. " : $"Login stays in this session only. ") + library.Notice;
         }
         catch (Exception exception) when (exception is ArgumentException or UnauthorizedAccessException or IOException or
-            HttpRequestException or JsonException or OperationCanceledException or InvalidOperationException)
+            HttpRequestException or JsonException or OperationCanceledException or InvalidOperationException or InvalidDataException)
         {
             if (!ReferenceEquals(_loading, operation)) return;
             var message = exception switch
@@ -652,7 +652,7 @@ public partial class IptvView : UserControl
         {
             if (ReferenceEquals(_loading, operation)) SourceStatus.Text = operation.IsCancellationRequested ? "Playlist loading cancelled." : "Connection timed out — check the playlist URL.";
         }
-        catch (Exception exception) when (exception is IOException or HttpRequestException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception exception) when (exception is IOException or HttpRequestException or UnauthorizedAccessException or ArgumentException or InvalidDataException)
         {
             // Keep the service’s previous source and user-entered URL so a temporary connection failure is recoverable.
             if (ReferenceEquals(_loading, operation)) SourceStatus.Text = "Could not load the playlist. Check the file/URL and your connection. Previous channels are unchanged.";
