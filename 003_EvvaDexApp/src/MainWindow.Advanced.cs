@@ -9,10 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using EvvaDex.App.Diagnostics;
-using EvvaDex.Core.Author;
 using EvvaDex.Core.Catalogue;
-using EvvaDex.Core.Diagnostics;
 using EvvaDex.Core.Media;
 using EvvaDex.Core.Playback;
 

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using EvvaDex.Core.Briefcase;
 using EvvaDex.Core.Catalogue;
 using EvvaDex.Core.Media;
 using EvvaDex.Core.Playback;

@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using EvvaDex.Core;
 using EvvaDex.Infrastructure;
-using EvvaDex.Infrastructure.Media;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
 

@@ -11,8 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using EvvaDex.Infrastructure.Audio;
-using EvvaDex.Infrastructure.Streaming;
 using EvvaDex.Core.Media;
 using EvvaDex.Infrastructure;
 using LibVLCSharp.Shared;

@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using EvvaDex.Core.Models;
-using EvvaDex.Core.Services;
 using Forms = System.Windows.Forms;
 
 namespace EvvaDex.App;

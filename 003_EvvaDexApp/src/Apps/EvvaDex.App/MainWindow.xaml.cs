@@ -5,9 +5,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using EvvaDex.App.Infrastructure;
-using EvvaDex.App.Visualizer;
-using EvvaDex.Core.Models;
 
 namespace EvvaDex.App;
 

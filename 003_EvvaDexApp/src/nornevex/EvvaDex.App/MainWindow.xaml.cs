@@ -1,11 +1,9 @@
 using EvvaDex.Core.Catalogue;
-using EvvaDex.Core.Jukebox;
 using EvvaDex.Core.Media;
 using EvvaDex.Core.Storage;
 using EvvaDex.Infrastructure;
 using Microsoft.Win32;
 using System.IO;
-using EvvaDex.Core.PersonalLibrary;
 using System.Windows;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -13,9 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 using System.Windows.Automation;
-using EvvaDex.Core.Orchestration;
-using TrackMode = EvvaDex.Core.PersonalLibrary.TrackMode;
-using LibraryLayoutMode = EvvaDex.Core.PersonalLibrary.TrackViewMode;
 
 namespace EvvaDex.App;
 
