@@ -384,7 +384,7 @@ public partial class MainWindow
         _jukeboxLightFinishReady = true;
         foreach (string prefix in new[] { "JukeboxClassicChaseStage", "JukeboxNeonChaseStage" })
             for (int index = 0; index < 6; index++)
-                foreach (var path in ((Canvas)FindName(prefix + index)).Children.OfType<Path>())
+                foreach (var path in ((Canvas)FindName(prefix + index)).Children.OfType<System.Windows.Shapes.Path>())
                 {
                     var source = ((SolidColorBrush)path.Stroke).Color;
                     path.Stroke = JukeboxLightFinish.CreateTrail(source, path.Data.Bounds);

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         {
             if (!_mediaIsFullscreen) return;
             if (command == "exit") ExitMediaFullscreen();
-            else MediaPlayerCommandRequested(command);
+            else MediaHost_Command(_mediaFullscreenControls, command);
         };
         PreviewKeyDown += MediaFullscreen_KeyDown;
         Closing += (_, _) => ExitMediaFullscreen();
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             if (controls != null && !controls.IsInteractiveKeyTarget(controlKeyTarget, true) &&
                 !controls.IsInteractiveKeyTarget(Keyboard.FocusedElement as DependencyObject, true))
             {
-                if (!e.IsRepeat) MediaPlayerCommandRequested("play");
+                if (!e.IsRepeat) MediaHost_Command(controls, "play");
                 e.Handled = true;
             }
         }
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         MediaPlayerHost.QueueList.ItemsSource = QueueItems;
         MediaPlayerHost.OutputDevices.ItemsSource = AudioDevices;
         MediaPlayerHost.PlaylistSelector.ItemsSource = PlaylistNames;
-        MediaPlayerHost.CommandRequested += MediaPlayerCommandRequested;
+        MediaPlayerHost.CommandRequested += command => MediaHost_Command(MediaPlayerHost, command);
         MediaPlayerHost.SkinChanged += MediaPlayerSkinChanged;
         MediaPlayerHost.AmbientMusicToggle.Checked += (_, _) => SaveMusicAmbientPreference();
         MediaPlayerHost.AmbientMusicToggle.Unchecked += (_, _) => SaveMusicAmbientPreference();

@@ -49,31 +49,6 @@ public partial class MainWindow : Window
         _mediaThumbnailCancellation = null;
     }
 
-    private async void MediaPlayerCommandRequested(string command)
-    {
-        switch (command)
-        {
-            case "open":
-                if (!TryPrepareSoundSourceConnection(AudioSourceMode.MediaPlayer))
-                    break;
-                if (SelectedMediaPlayerItem() is { } item)
-                    await PlayMediaAsync(item, restart: true);
-                break;
-            case "queue":
-                AddNextAsync(true);
-                break;
-            case "save":
-                SaveMediaPlayerPlaylist();
-                break;
-            case "load":
-                LoadMediaPlayerPlaylist();
-                break;
-            case "refresh":
-                UpdateMediaPlayerPlayback();
-                break;
-        }
-    }
-
     private MediaItem? SelectedMediaPlayerItem()
     {
         if (MediaPlayerHost.LibraryList.SelectedItem is not MediaLibraryCard card)
@@ -210,7 +185,7 @@ public partial class MainWindow : Window
         // episode hidden behind search). Ask MainWindow about playback identity
         // directly so inactive rows never appear to be the active stream.
         PodcastsHost.IsActiveEpisode = id => _podcastActive && _podcastEpisode?.Id == id;
-        PodcastsHost.PlayRequested += (episode, restart) => PlayPodcast(episode, restart);
+        PodcastsHost.PlayRequested += (episode, restart) => PlayPodcastAsync(episode, restart);
         PodcastsHost.StopRequested += async () => await StopPodcastAsync();
         PodcastsHost.PauseRequested += async () =>
         {
@@ -284,61 +259,6 @@ public partial class MainWindow : Window
             _podcastRestored = true;
         }
         PodcastsHost.Open();
-    }
-
-    private async void PlayPodcast(PodcastEpisode episode, bool restart)
-    {
-        if (!TryPrepareSoundSourceConnection(AudioSourceMode.Podcasts)
-            || _currentMode != HostMode.Podcasts || _libVlc is null || _podcastClosing || string.IsNullOrWhiteSpace(episode.Stream))
-            return;
-        var request = ++_podcastRequest;
-        var resume = restart ? null : PodcastsHost.Library.SavedPosition(episode);
-        try
-        {
-            if (_iptvSession is not null)
-                await _iptvSession.StopAsync();
-            if (_radioSession is not null)
-                await _radioSession.StopAsync();
-            if (request != _podcastRequest || _currentMode != HostMode.Podcasts || _podcastClosing)
-                return;
-            if (_podcastSession is null)
-            {
-                _podcastSession = new IptvPlaybackSession(_libVlc);
-                _podcastSession.StateChanged += (generation, state) => Dispatcher.InvokeAsync(() =>
-                {
-                    if (!_podcastClosing && _currentMode == HostMode.Podcasts && _podcastSession is not null && generation == _podcastSession.Generation)
-                        PodcastsHost.SetPlaybackState(state);
-                });
-                _podcastWindow ??= new IptvPlaybackWindow(_podcastSession.Player);
-            }
-            var source = episode.IsOffline && File.Exists(episode.FileName)
-                ? new Uri(episode.FileName).AbsoluteUri
-                : episode.Stream;
-            var mediaChannel = new IptvChannel(episode.Title, source, episode.ShowTitle, episode.Image, episode.Id);
-            await _podcastSession.PlayAsync(mediaChannel, PodcastsHost.Volume, (((Selector)AudioDeviceSelector).SelectedItem as AudioDeviceOption)?.DeviceIdentifier);
-            if (request != _podcastRequest || _currentMode != HostMode.Podcasts || _podcastClosing)
-                return;
-            _podcastActive = true;
-            _podcastResume = resume;
-            _podcastTicks = 0;
-            PodcastsHost.SetPlaybackState(PodcastsHost.LocalizationActive ? "Playing in Secure Podcasts" : "Playing");
-            PodcastsHost.MarkPlaying(episode, _podcastSession.Player.State == VLCState.Paused);
-            _podcastWindow.Controls.ResetFor(mediaChannel, _podcastSession.Player.Length > 0);
-            _podcastWindow.Controls.SetPlaying(_podcastSession.Player.State == VLCState.Playing);
-            _podcastWindow.Controls.SetProgress(_podcastSession.Player.IsSeekable, _podcastSession.Player.Position);
-            _podcastTimer.Start();
-            PositionPodcastPreview();
-            HideWindowChromePreservingTransport();
-        }
-        catch (OperationCanceledException)
-        {
-            // The user deliberately switched away before the previous stream released.
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            if (request == _podcastRequest)
-                PodcastsHost.SetPlaybackState("Could not open the media — Retry or Back.");
-        }
     }
 
     private void SeekPodcast(double position)

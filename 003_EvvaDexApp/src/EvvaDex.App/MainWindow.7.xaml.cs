@@ -425,7 +425,7 @@ public partial class MainWindow : Window
             UpdateStagePresentation();
             if (_stageWindow is not null)
             {
-                _ = SetStagePlaybackAndSynchronizeAsync(item, position: 0);
+                _ = StartPlaybackFromBeginningAsync(item, position: 0);
             }
             StatusText.Text = item.Kind == MediaKind.Karaoke && !string.IsNullOrWhiteSpace(_karaokePitchUnavailableReason)
                 ? $"Playing karaoke pair. Tempo is ready, but Key is unavailable: {_karaokePitchUnavailableReason}"

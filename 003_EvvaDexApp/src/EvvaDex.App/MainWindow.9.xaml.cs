@@ -10,7 +10,7 @@ public partial class MainWindow : Window
     async Task SwitchKaraokeMediaToPitchAudio(KaraokePitchAudioOutput source, string message)
     {
         if (source != _karaokePitchAudioOutput || _libVlc is null || _mediaPlayer is null
-            || _currentItem?.Kind != MediaKind.Video)
+            || _currentItem?.Kind != MediaKind.Karaoke)
         {
             return;
         }
@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         try
         {
             DisposeMainMediaPlayer();
-            var nextPlayer = CreateMainMediaPlayer(usePitchAudio: false);
+            var nextPlayer = CreateMainMediaPlayer(useKaraokePitchOutput: false);
             _mediaPlayer = nextPlayer;
             _mediaPlayerUsesKaraokeAudioCallbacks = false;
             VideoOutput.MediaPlayer = nextPlayer;
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
             _stageWindow?.SetPlaybackRate(CurrentPlaybackRate);
             if (_stageWindow is not null)
             {
-                await SetStagePlaybackAndSynchronizeAsync(item, nextPlayer.Time);
+                await StartPlaybackFromBeginningAsync(item, nextPlayer.Time);
                 if (!IsCurrentPlaybackOperation(nextPlayer, item, generation))
                 {
                     return;
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
     async void MediaHost_Command(object? sender, string command)
     {
         var synthesized = new RoutedEventArgs();
-        if (!_mediaViewReady || _mediaViewShuttingDown || _currentMode != HostMode.Media) return;
+        if (!_mediaViewReady || _mediaViewShuttingDown || _currentMode != HostMode.MediaPlayer) return;
         try
         {
             switch (command)
@@ -210,24 +210,25 @@ public partial class MainWindow : Window
                 case "open-file": OpenFileButton_Click(MediaPlayerHost, synthesized); break;
                 case "stage": StageScreenButton_Click(MediaPlayerHost, synthesized); break;
                 case "refresh-devices": await RefreshAudioDevicesAsync(); break;
-                case "move-up" or "move-down" or "remove":
+                case "queue-up" or "queue-down" or "queue-remove":
                     var selected = MediaPlayerHost.QueueList.SelectedItem as QueueEntry;
                     if (selected is not null)
                     {
-                        if (command == "remove")
+                        if (command == "queue-remove")
                         {
                             _queue.Remove(selected.Id);
                         }
                         else
                         {
-                            _queue.Move(selected.Id, command == "move-up" ? -1 : 1);
+                            _queue.Move(selected.Id, command == "queue-up" ? -1 : 1);
                             MediaPlayerHost.QueueList.SelectedItem
                                 = QueueItems.FirstOrDefault(entry => entry.Id == selected.Id);
                         }
                     }
                     else StatusText.Text = "Choose an item in Up Next first.";
                     break;
-                case "clear": ClearQueueButton_Click(MediaPlayerHost, synthesized); break;
+                case "queue-clear": ClearQueueButton_Click(MediaPlayerHost, synthesized); break;
+                case "clear-search": MediaPlayerHost.SearchBox.Clear(); break;
                 case "save-playlist": SaveMediaPlayerPlaylist(); break;
                 case "load-playlist": LoadMediaPlayerPlaylist(); break;
             }
@@ -249,26 +250,20 @@ public partial class MainWindow : Window
                 _podcastClosing) return;
             if (_podcastSession is null) {
                 _podcastSession = new IptvPlaybackSession(_libVlc);
-                _podcastSession.StateChanged += OnPodcastStateChanged;
+                _podcastSession.StateChanged += OnPodcastPlaybackState;
             }
             if (_podcastWindow is null) {
                 _podcastWindow = new IptvPlaybackWindow(this, _podcastSession.Player) {
                     Title = "EvvaDex Podcast Output" };
                 _podcastWindow.ReturnRequested += ReturnPodcastPreview;
-                _podcastWindow.RetryRequested += () => {
-                    if (_podcastEpisode is not null) PlayPodcastAsync(_podcastEpisode, false);
-                };
-                _podcastWindow.BackRequested += () => AdvancePodcast(-1);
-                _podcastWindow.Controls.StopRequested += StopPodcast;
-                _podcastWindow.Controls.PauseRequested += () =>
-                    _ = _podcastSession.PauseOrResumeAsync();
+                _podcastWindow.RetryRequested += PodcastWindowPlay;
+                _podcastWindow.BackRequested += PodcastWindowPreviewStop;
+                _podcastWindow.Controls.StopRequested += PodcastWindowStop;
+                _podcastWindow.Controls.PauseRequested += PodcastWindowPauseToggle;
                 _podcastWindow.Controls.SeekRequested += SeekPodcast;
-                _podcastWindow.Controls.VolumeRequested += value =>
-                    _podcastSession.SetVolume(value);
-                _podcastWindow.Controls.AudioRequested += index =>
-                    _podcastSession.SetAudioTrack(index);
-                _podcastWindow.Controls.SubtitleRequested += index =>
-                    _podcastSession.SetSubtitleTrack(index);
+                _podcastWindow.Controls.VolumeRequested += PodcastWindowVolumeChanged;
+                _podcastWindow.Controls.AudioRequested += PodcastWindowAudioTrackChanged;
+                _podcastWindow.Controls.SubtitleRequested += PodcastWindowSubtitleChanged;
             }
             var progress = PodcastsHost.Library.State(episode.Id);
             if (restart) { progress.Seconds = 0; progress.Played = false; }
@@ -286,7 +281,7 @@ public partial class MainWindow : Window
             var device = (AudioDeviceSelector.SelectedItem as AudioDeviceOption)?.DeviceIdentifier;
             await _podcastSession.PlayAsync(new IptvChannel(episode.Title, uri, "Podcasts",
                 episode.Artwork, episode.Id) { IsLive = false },
-                PodcastsHost.Volume, device, startSeconds: 10);
+                PodcastsHost.Volume, device, bufferSeconds: 10);
             if (id == _podcastRequest && !_podcastClosing && _currentMode == HostMode.Podcasts)
                 _podcastTimer.Start();
         } catch (Exception exception) when (exception is not OutOfMemoryException) {

@@ -281,60 +281,11 @@ public partial class MainWindow
         {
             if (ReferenceEquals(source, _karaokePitchAudioOutput))
             {
-                await ContinueKaraokeWithoutKeyAsync(source, message);
+                await SwitchKaraokeMediaToPitchAudio(source, message);
             }
         });
     }
 
-    private async Task ContinueKaraokeWithoutKeyAsync(
-        KaraokePitchAudioOutput source,
-        string message)
-    {
-        if (!_currentPlaybackItemId.HasValue ||
-            !_kernel.TryGetQueueItem(_currentPlaybackItemId.Value, out var item) ||
-            item.MediaPath is null ||
-            _mediaPlayer is null)
-        {
-            return;
-        }
-
-        var position = Math.Max(0, _mediaPlayer.Time);
-        var wasPaused = _mediaPlayer.State == VLCState.Paused;
-        _playbackGeneration++;
-        _suppressAutomaticAdvance = true;
-        _karaokePitchUnavailableReason = message;
-        _mediaPlayer.Stop();
-        DisposeMainMediaPlayer();
-        _playbackIsActive = false;
-        _playbackIsPaused = false;
-
-        EnsureMainMediaPlayerFor(item.Media);
-        StartHostAudioCaptureSampling();
-        _currentMedia = CreateCurrentMedia(item.MediaPath);
-        var generation = _playbackGeneration;
-        _mediaPlayer.Play(_currentMedia);
-        while (_mediaPlayer.State is VLCState.Opening or VLCState.Buffering)
-        {
-            await Task.Delay(25);
-            if (generation != _playbackGeneration)
-            {
-                return;
-            }
-        }
-        _mediaPlayer.Time = position;
-        _suppressAutomaticAdvance = false;
-        if (wasPaused)
-        {
-            _mediaPlayer.Pause();
-        }
-
-        AudioDeviceStatus.Text = "Using Windows default for Key control";
-        StatusText.Text = "Key control was unavailable, so EvvaDex kept singing using Windows default audio.";
-        if (_playbackIsActive || _playbackIsPaused)
-        {
-            SetPlaybackStatus(_playbackIsActive ? "Playing" : "Paused", _playbackIsActive ? "#69E69B" : "#FFD166");
-        }
-    }
     private void LoadSavedCatalogue()
     {
         _allMedia.Clear();
