@@ -337,8 +337,8 @@ public partial class MainWindow
     {
         var mode = _storeReady && Enum.TryParse<JukeboxBrowseMode>(_store.GetSetting(JukeboxBrowseModeSettingKey), true, out var saved)
             ? saved
-            : JukeboxBrowseMode.Track;
-        SetJukeboxBrowseMode(mode, saveSetting: false, refreshMedia: false);
+            : JukeboxBrowseMode.Songs;
+        SetJukeboxBrowseMode(mode, persist: false, clearContextualSearch: false);
     }
 
     private void InitializeJukeboxIndexMode()
@@ -346,7 +346,7 @@ public partial class MainWindow
         var mode = _storeReady && Enum.TryParse<JukeboxIndexMode>(_store.GetSetting(JukeboxIndexModeSettingKey), true, out var saved)
             ? saved
             : JukeboxIndexMode.Alphabetical;
-        SetJukeboxIndexMode(mode, saveSetting: false);
+        SetJukeboxIndexMode(mode, persist: false);
     }
 
     private void RebuildJukeboxBrowseModels()

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
     private void JukeboxSearchBox_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
         // Searching is a fresh browsing context. Leave any album-detail page here.
-        ExitJukeboxAlbumDetailForNavigation(showLibraryToast: true);
+        ExitJukeboxAlbumDetailForNavigation(refreshBrowse: true);
     }
 
     private void JukeboxNeonSearchBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
         }
 
         // Visiting a playlist also leaves any album-detail page.
-        ExitJukeboxAlbumDetailForNavigation(showLibraryToast: true);
+        ExitJukeboxAlbumDetailForNavigation(refreshBrowse: true);
         _selectedJukeboxPlaylistName = playlistName;
         JukeboxNeonPlaylistList.SelectedItem =
             PlaylistNames.FirstOrDefault(name => string.Equals(name, playlistName, StringComparison.CurrentCultureIgnoreCase));

@@ -231,7 +231,7 @@ public partial class MainWindow
             _iptvWindow.Hide();
             return;
         }
-        if (_iptvWindow.Mode == IptvPresentationMode.EmbeddedPreview)
+        if (_iptvWindow.Mode == IptvPresentationMode.Preview)
         {
             _iptvWindow.PositionPreview(IptvHost.PreviewSurface);
             return;

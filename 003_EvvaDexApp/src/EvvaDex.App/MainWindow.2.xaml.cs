@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         _mediaLibraryCards.Clear();
         foreach (var item in filtered.Skip(_mediaPage * MediaLibraryPageSize).Take(MediaLibraryPageSize))
             _mediaLibraryCards.Add(new MediaLibraryCard(item,
-                item.Kind == MediaKind.Music
+                item.Kind == MediaKind.Audio
                     ? ResolveJukeboxPlaybackArtworkPath(item)
                     : item.ArtworkPath));
         MediaPlayerHost.LibraryList.SelectedItem = _mediaLibraryCards.FirstOrDefault(card =>

@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             StatusText.Text = "Choose a music or video thumbnail first.";
             return null;
         }
-        if ((card.Media.Kind != MediaKind.Music && card.Media.Kind != MediaKind.Video) || !card.Media.IsAvailable || !File.Exists(card.Media.FilePath))
+        if ((card.Media.Kind != MediaKind.Audio && card.Media.Kind != MediaKind.Video) || !card.Media.IsAvailable || !File.Exists(card.Media.FilePath))
         {
             StatusText.Text = "This file is not available. Reconnect its folder and rescan to use it.";
             return null;
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         if (_mediaIsFullscreen && _currentItem?.Kind != MediaKind.Video || _mediaIsFullscreen && VideoOutput.Visibility != Visibility.Visible)
             ExitMediaFullscreen();
 
-        string? artworkPath = _currentMode == HostMode.MediaPlayer && _currentItem?.Kind == MediaKind.Music
+        string? artworkPath = _currentMode == HostMode.MediaPlayer && _currentItem?.Kind == MediaKind.Audio
             ? ResolveJukeboxPlaybackArtworkPath(_currentItem)
             : null;
         if (!string.Equals(artworkPath, _mediaNowArtworkPath, StringComparison.OrdinalIgnoreCase))
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
     private void PaintMediaNowArtwork()
     {
         var visible = _currentMode == HostMode.MediaPlayer
-            && _currentItem?.Kind == MediaKind.Music
+            && _currentItem?.Kind == MediaKind.Audio
             && (_playbackIsActive || _playbackIsPaused)
             && MediaNowArtwork.Source is not null;
         MediaNowArtwork.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             _podcastWindow.Hide();
             return;
         }
-        if (_podcastWindow.Mode == IptvPlaybackWindow.PlaybackMode.Preview)
+        if (_podcastWindow.Mode == IptvPresentationMode.Preview)
             _podcastWindow.PositionPreview(PodcastsHost.PreviewSurface);
         else if (!_podcastWindow.IsVisible && WindowState != WindowState.Minimized)
             _podcastWindow.Show();
@@ -539,7 +539,7 @@ public partial class MainWindow : Window
                 return;
             if (_radioSession is null)
             {
-                _radioSession = new IptvPlaybackSession(_libVlc, background: true);
+                _radioSession = new IptvPlaybackSession(_libVlc, audioOnly: true);
                 _radioSession.StateChanged += (generation, state) => Dispatcher.InvokeAsync(() =>
                 {
                     if (!_radioClosing && _currentMode == HostMode.Radio && _radioSession is not null && generation == _radioSession.Generation)
@@ -547,7 +547,7 @@ public partial class MainWindow : Window
                 });
             }
             var device = ((Selector)AudioDeviceSelector).SelectedItem as AudioDeviceOption;
-            await _radioSession.PlayAsync(new IptvChannel(station.Name, station.Stream, "Radio", station.Logo, station.Id), RadioHost.Volume, device?.DeviceIdentifier, radioBufferMs: 10);
+            await _radioSession.PlayAsync(new IptvChannel(station.Name, station.Stream, "Radio", station.Logo, station.Id), RadioHost.Volume, device?.DeviceIdentifier, bufferSeconds: 10);
             if (request == _radioRequest && _currentMode == HostMode.Radio && !_radioClosing)
                 _radioMetadataTimer.Start();
         }

@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         }
 
         CloseJukeboxPlaylistEditor();
-        SetJukeboxIndexMode(JukeboxIndexMode.Playlists, focus: true);
+        SetJukeboxIndexMode(JukeboxIndexMode.Playlists, persist: true);
         RefreshQueueView();
         UpdateJukeboxPlaylistButtonAppearance();
         StatusText.Text = editingName is null
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             dialog.FileName,
             kind,
             null,
-            isAvailable: true);
+            IsAvailable: true);
         PlayItem(item);
     }
 

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             _mediaPlayer = nextPlayer;
             _mediaPlayerUsesKaraokeAudioCallbacks = false;
             VideoOutput.MediaPlayer = nextPlayer;
-            ApplySelectedAudioOutputToPlaybackEngine(flush: false);
+            ApplySelectedAudioOutputToPlaybackEngine(announce: false);
             _currentMedia = LibVlcMediaFactory.Create(_libVlc, item);
             nextPlayer.Media = _currentMedia;
             if (wasActive || wasPaused)

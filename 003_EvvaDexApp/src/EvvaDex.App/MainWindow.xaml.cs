@@ -181,7 +181,7 @@ public partial class MainWindow : Window
             return;
         }
         var singer = string.IsNullOrWhiteSpace(KaraokeHost.SingerName.Text) ? null : KaraokeHost.SingerName.Text.Trim();
-        if (KaraokeRequestValidator.Validate(row.Media, singer) != KaraokeRequestValidationResult.Accepted)
+        if (KaraokeRequestValidator.Validate(row.Media, singer) != KaraokeRequestValidation.Valid)
         {
             ShowKaraokeRequestFeedback("Choose a karaoke song for the rotation.", true);
             KaraokeHost.SongList.Focus();
@@ -243,23 +243,23 @@ public partial class MainWindow : Window
     {
         switch (command)
         {
-            case "add-folder": ScanLibraryButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "manage-folders": ManageFoldersButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "addFolder": ScanLibraryButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "manageFolders": ManageFoldersButton_Click(KaraokeHost, new RoutedEventArgs()); break;
             case "rescan": RefreshFoldersButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "clear-search":
+            case "clearSearch":
                 _refreshingKaraokeCatalogue = true;
                 KaraokeHost.ArtistSearch.Clear();
                 KaraokeHost.TitleSearch.Clear();
                 _refreshingKaraokeCatalogue = false;
                 RefreshKaraokeHostCatalogue();
                 break;
-            case "add-request": AddKaraokeHostRequest(); break;
-            case "play": PlayPauseButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "addRequest": AddKaraokeHostRequest(); break;
+            case "play" or "playOrder" or "pauseQueue": PlayPauseButton_Click(KaraokeHost, new RoutedEventArgs()); break;
             case "stop": StopButton_Click(KaraokeHost, new RoutedEventArgs()); break;
             case "restart":
                 if (_currentItem is not null && !IsPlaybackTransitionInProgress && !_automaticAdvancePending) PlayItem(_currentItem, _currentSinger);
                 break;
-            case "next":
+            case "next" or "skipQueue" or "startNext":
                 if (!IsPlaybackTransitionInProgress) PlayNextButton_Click(KaraokeHost, new RoutedEventArgs());
                 break;
             case "remove":
@@ -276,13 +276,13 @@ public partial class MainWindow : Window
                 }
                 else ShowKaraokeRequestFeedback("Choose a waiting song in the rotation first.", true);
                 break;
-            case "clear-queue": ClearQueueButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "key-down": KaraokeKeyDownButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "key-up": KaraokeKeyUpButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "tempo-down": KaraokeTempoDownButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "tempo-up": KaraokeTempoUpButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "reset-sound": KaraokeResetSoundButton_Click(KaraokeHost, new RoutedEventArgs()); break;
-            case "sound-studio": OpenSoundStudio(); break;
+            case "clearQueue": ClearQueueButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "keyDown": KaraokeKeyDownButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "keyUp": KaraokeKeyUpButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "tempoDown": KaraokeTempoDownButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "tempoUp": KaraokeTempoUpButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "resetSound" or "returnSound": KaraokeResetSoundButton_Click(KaraokeHost, new RoutedEventArgs()); break;
+            case "mixerCalibration": OpenSoundStudio(); break;
             case "stage": StageScreenButton_Click(KaraokeHost, new RoutedEventArgs()); break;
             case "refresh-devices": RefreshAudioDevicesButton_Click(KaraokeHost, new RoutedEventArgs()); break;
         }

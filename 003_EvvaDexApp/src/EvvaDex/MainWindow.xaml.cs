@@ -312,7 +312,7 @@ public partial class MainWindow
         }
 
         var musicItems = _allMedia
-            .Where(item => item.IsAvailable && item.Kind == MediaKind.MediaPlayer)
+            .Where(item => item.IsAvailable && item.Kind == MediaKind.Audio)
             .ToArray();
         if (musicItems.Length == 0)
         {
@@ -389,7 +389,7 @@ public partial class MainWindow
             var items = await Task.Run(() => _scanner.Scan(folderDialog.FolderName));
             await Task.Run(() => _store.SaveScan(folderDialog.FolderName, items));
             LoadSavedCatalogue();
-            var musicTrackCount = items.Count(item => item.Kind == MediaKind.MediaPlayer);
+            var musicTrackCount = items.Count(item => item.Kind == MediaKind.Audio);
             StatusText.Text = _currentMode == HostMode.Karaoke
                 ? $"Folder added: {items.Count(item => item.Kind == MediaKind.Karaoke):N0} karaoke song(s) found. Choose a song, enter a singer, then add it to the rotation."
                 : musicTrackCount == 0

@@ -234,7 +234,7 @@ public partial class MainWindow : Window
         var controlsEnabled = !_studioMicrophoneBusy && AudioDeviceSelector?.IsEnabled != false;
         if (_karaokeHostReady)
             KaraokeHost.SetMicrophoneState(_studioSettings.MicVolume, running, _studioMicrophoneStatus,
-                controlsEnabled,
+                !controlsEnabled,
                 _studioSettings.RoutingMode != MicrophoneRoutingMode.ExternalMixer);
         UpdateStudioMeterTimer();
         if (_soundStudioWindow is not { } window) return;
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         window.SetDevices(_studioInputs, AudioDevices.ToArray(), (AudioDeviceSelector?.SelectedItem as AudioDeviceOption)?.DeviceIdentifier);
         window.SetMusicState(VolumeSlider.Value, _karaokePlaybackSettings.KeyLabel,
             $"{_karaokePlaybackSettings.TempoPercent}%", _karaokePitchAudioOutput is not null);
-        window.SetMicrophoneState(running, _studioMicrophoneStatus, controlsEnabled);
+        window.SetMicrophoneState(running, _studioMicrophoneStatus, !controlsEnabled);
     }
 
     private void StudioMetersTick(object? sender, EventArgs e)
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
             _mediaPlayer = CreateMainMediaPlayer(false);
             _mediaPlayerUsesKaraokeAudioCallbacks = false;
             VideoOutput.MediaPlayer = _mediaPlayer;
-            RefreshAudioDevices();
+            _ = RefreshAudioDevicesAsync();
             UpdateKaraokePlaybackControls();
             SetPlaybackStatus("Engine ready", "#69E69B");
         }

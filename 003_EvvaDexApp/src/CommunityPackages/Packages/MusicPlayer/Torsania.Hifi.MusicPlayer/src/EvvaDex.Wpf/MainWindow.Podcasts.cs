@@ -55,7 +55,7 @@ public partial class MainWindow
         {
             return new QuickSetupSnapshot(
                 _host._store.LoadLibraryFolders().Count,
-                _host._allMedia.Count(item => item.IsAvailable && item.Kind == MediaKind.Music),
+                _host._allMedia.Count(item => item.IsAvailable && item.Kind == MediaKind.Audio),
                 _host._allMedia.Count(item => item.IsAvailable && item.Kind == MediaKind.Video),
                 _host._allMedia.Count(item => item.IsAvailable && item.Kind == MediaKind.Karaoke),
                 _host.AudioDevices.ToArray(),
