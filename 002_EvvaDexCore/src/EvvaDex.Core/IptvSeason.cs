@@ -1,0 +1,3 @@
+namespace EvvaDex.Core;
+
+public sealed record IptvSeason(int Number, IReadOnlyList<IptvChannel> Episodes);
