@@ -1,0 +1,3 @@
+namespace EvvaDex.Core;
+
+public sealed record RadioCategory(string Name, string Value, int StationCount);
