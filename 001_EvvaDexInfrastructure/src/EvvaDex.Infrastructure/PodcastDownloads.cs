@@ -115,6 +115,7 @@ public sealed class RadioBrowserDirectory : IRadioDirectory, IDisposable
     private IReadOnlyList<Uri>? _servers;
     private DateTimeOffset _serversAt;
     private readonly Dictionary<string, (DateTimeOffset At, string Json)> _cache = [];
+    public RadioBrowserDirectory() : this(new HttpClient(), DiscoverAsync) { }
     public RadioBrowserDirectory(HttpClient client, Func<CancellationToken, Task<IReadOnlyList<Uri>>> discover)
     {
         _client = client;

@@ -1,0 +1,3 @@
+namespace EvvaDex.Core;
+
+public sealed record PodcastDiscovery(string Title, Uri FeedUrl);

@@ -1,0 +1,195 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using EvvaDex.Core;
+using EvvaDex.Infrastructure;
+
+namespace EvvaDex.Tests;
+
+/// <summary>A reply served by <see cref="LoopbackServer"/>; a Length above the body's cuts the connection short.</summary>
+internal sealed record LoopbackReply(int Status, string Type, byte[] Body, long? Length = null)
+{
+    public static LoopbackReply Text(string type, string body, int status = 200) => new(status, type, Encoding.UTF8.GetBytes(body));
+}
+
+/// <summary>An HttpListener on 127.0.0.1 with a free port; it records each request's path and query.</summary>
+internal sealed class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public Uri Root { get; }
+    public List<string> Requests { get; } = [];
+
+    public LoopbackServer(Func<string, LoopbackReply> respond)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Root = new($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
+        probe.Stop();
+        _listener.Prefixes.Add(Root.AbsoluteUri);
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); } catch { return; }
+                var path = context.Request.Url!.PathAndQuery;
+                lock (Requests) Requests.Add(path);
+                var reply = respond(path);
+                try
+                {
+                    context.Response.StatusCode = reply.Status;
+                    context.Response.ContentType = reply.Type;
+                    context.Response.ContentLength64 = reply.Length ?? reply.Body.Length;
+                    await context.Response.OutputStream.WriteAsync(reply.Body);
+                    if (reply.Length > reply.Body.Length) context.Response.Abort(); else context.Response.Close();
+                }
+                catch (HttpListenerException) { }
+            }
+        });
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
+public sealed class RadioTests
+{
+    private const string Stations = """
+        [
+          {"stationuuid":"a","name":"Alpha FM","url_resolved":"http://stream.test/a","countrycode":"GB","bitrate":"128","lastcheckok":"1","clickcount":"50"},
+          {"stationuuid":"b","name":"Broken","url":"ftp://stream.test/b","lastcheckok":1},
+          {"stationuuid":"c","name":"Charlie","url":"https://stream.test/c","country":"Atlantis","lastcheckok":0,"clickcount":900},
+          "not an object"
+        ]
+        """;
+
+    private static RadioBrowserDirectory Directory(params Uri[] servers) =>
+        new(new HttpClient(), _ => Task.FromResult<IReadOnlyList<Uri>>(servers));
+
+    [Fact]
+    public async Task StationsAsync_AsksByCountryGenreAndName_ThenByTag()
+    {
+        using var server = new LoopbackServer(_ => LoopbackReply.Text("application/json", Stations));
+        using var directory = Directory(server.Root);
+
+        var stations = await directory.StationsAsync(new RadioQuery("gb", "jazz", " Smooth "), false, default);
+
+        Assert.Equal(["/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&offset=0&countrycode=GB&tagExact=true&tag=jazz&name=smooth",
+            "/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&tag=smooth"], server.Requests);
+        Assert.Equal(["a", "c"], stations.Select(s => s.Id));
+    }
+
+    [Fact]
+    public async Task StationsAsync_ReadsNumbersSentAsStrings_SkipsBrokenEntries_WorkingFirst()
+    {
+        using var server = new LoopbackServer(_ => LoopbackReply.Text("application/json", Stations));
+        using var directory = Directory(server.Root);
+
+        var stations = await directory.StationsAsync(new RadioQuery(null, null, null), false, default);
+
+        Assert.Equal(["a", "c"], stations.Select(s => s.Id));
+        var alpha = stations[0];
+        Assert.Equal((128, true, 50L, "United Kingdom"), (alpha.Bitrate, alpha.Working, alpha.Popularity, alpha.Country));
+        Assert.Equal(("Atlantis", false, 900L), (stations[1].Country, stations[1].Working, stations[1].Popularity));
+    }
+
+    [Fact]
+    public async Task CategoriesAsync_NamesCountryCodes_AndKeepsTagsInOrder()
+    {
+        using var server = new LoopbackServer(path => LoopbackReply.Text("application/json", path.StartsWith("/json/countrycodes")
+            ? """[{"name":"GB","stationcount":"10"},{"name":"XYZ","stationcount":3},{"name":"DE","stationcount":5}]"""
+            : """[{"name":"rock","stationcount":"7"},{"name":""},{"name":"jazz","stationcount":2}]"""));
+        using var directory = Directory(server.Root);
+
+        var countries = await directory.CategoriesAsync(true, false, default);
+        var tags = await directory.CategoriesAsync(false, false, default);
+
+        Assert.Equal([new RadioCategory("Germany", "DE", 5), new RadioCategory("United Kingdom", "GB", 10)], countries);
+        Assert.Equal([new RadioCategory("rock", "rock", 7), new RadioCategory("jazz", "jazz", 2)], tags);
+    }
+
+    [Fact]
+    public async Task StationsAsync_UsesNextServer_WhenOneFails()
+    {
+        using var server = new LoopbackServer(path => path.StartsWith("/down/")
+            ? LoopbackReply.Text("text/plain", "busy", 503)
+            : LoopbackReply.Text("application/json", Stations));
+        using var directory = Directory(new Uri(server.Root, "down/"), new Uri(server.Root, "up/"));
+
+        var stations = await directory.StationsAsync(new RadioQuery(null, null, null), false, default);
+
+        Assert.Equal(2, stations.Count);
+        Assert.Equal(["/down/", "/up/"], server.Requests.Select(p => p[..(p.IndexOf('/', 1) + 1)]));
+    }
+
+    private static RadioStation Station(string id) => new(id, "Station " + id, new Uri("http://stream.test/" + id));
+
+    [Fact]
+    public void RadioLibrary_RoundTripsThroughJson_AndRestoresEmptyFromNothingOrGarbage()
+    {
+        var library = new RadioLibrary();
+        library.SaveCustom(Station("x") with { Custom = true, Logo = new Uri("https://logo.test/x.png"), Tags = "news" });
+        library.ToggleFavourite(Station("y"));
+        library.Played(Station("z"));
+
+        var restored = RadioLibrary.Restore(library.Serialize());
+
+        Assert.Equal(library.Custom, restored.Custom);
+        Assert.Equal(library.Favourites, restored.Favourites);
+        Assert.Equal(library.Recent, restored.Recent);
+        foreach (var saved in new[] { null, "", "{not json" })
+            Assert.Empty(RadioLibrary.Restore(saved).Custom);
+    }
+
+    [Fact]
+    public void RadioLibrary_FavouritesToggle_AndStopAtTheLimit()
+    {
+        var library = new RadioLibrary();
+        for (var i = 0; i < 200; i++) Assert.True(library.ToggleFavourite(Station("f" + i)));
+
+        Assert.False(library.ToggleFavourite(Station("extra")));
+        Assert.True(library.ToggleFavourite(Station("f7")));
+        Assert.DoesNotContain(library.Favourites, s => s.Id == "f7");
+        Assert.True(library.ToggleFavourite(Station("extra")));
+    }
+
+    [Fact]
+    public void RadioLibrary_SaveCustom_ReplacesSameId_AndStopsAtTheLimit()
+    {
+        var library = new RadioLibrary();
+        for (var i = 0; i < 200; i++) Assert.True(library.SaveCustom(Station("c" + i)));
+
+        Assert.False(library.SaveCustom(Station("extra")));
+        Assert.True(library.SaveCustom(Station("c3") with { Name = "Edited" }));
+        Assert.Equal(200, library.Custom.Count);
+        Assert.Equal("Edited", library.Custom.Single(s => s.Id == "c3").Name);
+    }
+
+    [Fact]
+    public void RadioLibrary_RemoveCustom_AlsoLeavesFavouritesAndRecent()
+    {
+        var library = new RadioLibrary();
+        var station = Station("mine") with { Custom = true };
+        library.SaveCustom(station);
+        library.ToggleFavourite(station);
+        library.Played(Station("other"));
+        library.Played(station);
+
+        library.RemoveCustom("mine");
+
+        Assert.Empty(library.Custom);
+        Assert.Empty(library.Favourites);
+        Assert.Equal(["other"], library.Recent.Select(s => s.Id));
+    }
+
+    [Fact]
+    public void RadioLibrary_Played_PutsTheStationFirstOnce()
+    {
+        var library = new RadioLibrary();
+        library.Played(Station("a"));
+        library.Played(Station("b"));
+        library.Played(Station("a"));
+
+        Assert.Equal(["a", "b"], library.Recent.Select(s => s.Id));
+    }
+}
