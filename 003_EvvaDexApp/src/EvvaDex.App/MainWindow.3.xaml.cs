@@ -422,7 +422,7 @@ public partial class MainWindow : Window
             _podcastWindow.Hide();
             return;
         }
-        if (_podcastWindow.Mode == IptvPlaybackWindow.PlaybackMode.Preview)
+        if (_podcastWindow.Mode == IptvPresentationMode.Preview)
             _podcastWindow.PositionPreview(PodcastsHost.PreviewSurface);
         else if (!_podcastWindow.IsVisible && WindowState != WindowState.Minimized)
             _podcastWindow.Show();
