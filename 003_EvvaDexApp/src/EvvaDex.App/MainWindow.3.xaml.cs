@@ -9,14 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using EvvaDex.Core;
 using EvvaDex.Core.Playback;
-using EvvaDex.Core.Dsp;
 using EvvaDex.Core.Media;
-using EvvaDex.Core.Playlists;
-using EvvaDex.Core.Scan;
-using EvvaDex.Core.Library;
-using EvvaDex.Core.Audio;
-using EvvaDex.Infrastructure.Audio;
-using EvvaDex.Infrastructure.Playback;
 using EvvaDex.Infrastructure.Storage;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
@@ -56,31 +49,6 @@ public partial class MainWindow : Window
         _mediaThumbnailCancellation = null;
     }
 
-    private async void MediaPlayerCommandRequested(string command)
-    {
-        switch (command)
-        {
-            case "open":
-                if (!TryPrepareSoundSourceConnection(AudioSourceMode.MediaPlayer))
-                    break;
-                if (SelectedMediaPlayerItem() is { } item)
-                    await PlayMediaAsync(item, restart: true);
-                break;
-            case "queue":
-                AddNextAsync(true);
-                break;
-            case "save":
-                SaveMediaPlayerPlaylist();
-                break;
-            case "load":
-                LoadMediaPlayerPlaylist();
-                break;
-            case "refresh":
-                UpdateMediaPlayerPlayback();
-                break;
-        }
-    }
-
     private MediaItem? SelectedMediaPlayerItem()
     {
         if (MediaPlayerHost.LibraryList.SelectedItem is not MediaLibraryCard card)
@@ -88,7 +56,7 @@ public partial class MainWindow : Window
             StatusText.Text = "Choose a music or video thumbnail first.";
             return null;
         }
-        if ((card.Media.Kind != MediaKind.Music && card.Media.Kind != MediaKind.Video) || !card.Media.IsAvailable || !File.Exists(card.Media.FilePath))
+        if ((card.Media.Kind != MediaKind.Audio && card.Media.Kind != MediaKind.Video) || !card.Media.IsAvailable || !File.Exists(card.Media.FilePath))
         {
             StatusText.Text = "This file is not available. Reconnect its folder and rescan to use it.";
             return null;
@@ -143,7 +111,7 @@ public partial class MainWindow : Window
         if (_mediaIsFullscreen && _currentItem?.Kind != MediaKind.Video || _mediaIsFullscreen && VideoOutput.Visibility != Visibility.Visible)
             ExitMediaFullscreen();
 
-        string? artworkPath = _currentMode == HostMode.MediaPlayer && _currentItem?.Kind == MediaKind.Music
+        string? artworkPath = _currentMode == HostMode.MediaPlayer && _currentItem?.Kind == MediaKind.Audio
             ? ResolveJukeboxPlaybackArtworkPath(_currentItem)
             : null;
         if (!string.Equals(artworkPath, _mediaNowArtworkPath, StringComparison.OrdinalIgnoreCase))
@@ -177,7 +145,7 @@ public partial class MainWindow : Window
     private void PaintMediaNowArtwork()
     {
         var visible = _currentMode == HostMode.MediaPlayer
-            && _currentItem?.Kind == MediaKind.Music
+            && _currentItem?.Kind == MediaKind.Audio
             && (_playbackIsActive || _playbackIsPaused)
             && MediaNowArtwork.Source is not null;
         MediaNowArtwork.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
@@ -217,7 +185,7 @@ public partial class MainWindow : Window
         // episode hidden behind search). Ask MainWindow about playback identity
         // directly so inactive rows never appear to be the active stream.
         PodcastsHost.IsActiveEpisode = id => _podcastActive && _podcastEpisode?.Id == id;
-        PodcastsHost.PlayRequested += (episode, restart) => PlayPodcast(episode, restart);
+        PodcastsHost.PlayRequested += (episode, restart) => PlayPodcastAsync(episode, restart);
         PodcastsHost.StopRequested += async () => await StopPodcastAsync();
         PodcastsHost.PauseRequested += async () =>
         {
@@ -291,61 +259,6 @@ public partial class MainWindow : Window
             _podcastRestored = true;
         }
         PodcastsHost.Open();
-    }
-
-    private async void PlayPodcast(PodcastEpisode episode, bool restart)
-    {
-        if (!TryPrepareSoundSourceConnection(AudioSourceMode.Podcasts)
-            || _currentMode != HostMode.Podcasts || _libVlc is null || _podcastClosing || string.IsNullOrWhiteSpace(episode.Stream))
-            return;
-        var request = ++_podcastRequest;
-        var resume = restart ? null : PodcastsHost.Library.SavedPosition(episode);
-        try
-        {
-            if (_iptvSession is not null)
-                await _iptvSession.StopAsync();
-            if (_radioSession is not null)
-                await _radioSession.StopAsync();
-            if (request != _podcastRequest || _currentMode != HostMode.Podcasts || _podcastClosing)
-                return;
-            if (_podcastSession is null)
-            {
-                _podcastSession = new IptvPlaybackSession(_libVlc);
-                _podcastSession.StateChanged += (generation, state) => Dispatcher.InvokeAsync(() =>
-                {
-                    if (!_podcastClosing && _currentMode == HostMode.Podcasts && _podcastSession is not null && generation == _podcastSession.Generation)
-                        PodcastsHost.SetPlaybackState(state);
-                });
-                _podcastWindow ??= new IptvPlaybackWindow(_podcastSession.Player);
-            }
-            var source = episode.IsOffline && File.Exists(episode.FileName)
-                ? new Uri(episode.FileName).AbsoluteUri
-                : episode.Stream;
-            var mediaChannel = new IptvChannel(episode.Title, source, episode.ShowTitle, episode.Image, episode.Id);
-            await _podcastSession.PlayAsync(mediaChannel, PodcastsHost.Volume, (((Selector)AudioDeviceSelector).SelectedItem as AudioDeviceOption)?.DeviceIdentifier);
-            if (request != _podcastRequest || _currentMode != HostMode.Podcasts || _podcastClosing)
-                return;
-            _podcastActive = true;
-            _podcastResume = resume;
-            _podcastTicks = 0;
-            PodcastsHost.SetPlaybackState(PodcastsHost.LocalizationActive ? "Playing in Secure Podcasts" : "Playing");
-            PodcastsHost.MarkPlaying(episode, _podcastSession.Player.State == VLCState.Paused);
-            _podcastWindow.Controls.ResetFor(mediaChannel, _podcastSession.Player.Length > 0);
-            _podcastWindow.Controls.SetPlaying(_podcastSession.Player.State == VLCState.Playing);
-            _podcastWindow.Controls.SetProgress(_podcastSession.Player.IsSeekable, _podcastSession.Player.Position);
-            _podcastTimer.Start();
-            PositionPodcastPreview();
-            HideWindowChromePreservingTransport();
-        }
-        catch (OperationCanceledException)
-        {
-            // The user deliberately switched away before the previous stream released.
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            if (request == _podcastRequest)
-                PodcastsHost.SetPlaybackState("Could not open the media — Retry or Back.");
-        }
     }
 
     private void SeekPodcast(double position)
@@ -422,7 +335,7 @@ public partial class MainWindow : Window
             _podcastWindow.Hide();
             return;
         }
-        if (_podcastWindow.Mode == IptvPlaybackWindow.PlaybackMode.Preview)
+        if (_podcastWindow.Mode == IptvPresentationMode.Preview)
             _podcastWindow.PositionPreview(PodcastsHost.PreviewSurface);
         else if (!_podcastWindow.IsVisible && WindowState != WindowState.Minimized)
             _podcastWindow.Show();
@@ -626,7 +539,7 @@ public partial class MainWindow : Window
                 return;
             if (_radioSession is null)
             {
-                _radioSession = new IptvPlaybackSession(_libVlc, background: true);
+                _radioSession = new IptvPlaybackSession(_libVlc, audioOnly: true);
                 _radioSession.StateChanged += (generation, state) => Dispatcher.InvokeAsync(() =>
                 {
                     if (!_radioClosing && _currentMode == HostMode.Radio && _radioSession is not null && generation == _radioSession.Generation)
@@ -634,7 +547,7 @@ public partial class MainWindow : Window
                 });
             }
             var device = ((Selector)AudioDeviceSelector).SelectedItem as AudioDeviceOption;
-            await _radioSession.PlayAsync(new IptvChannel(station.Name, station.Stream, "Radio", station.Logo, station.Id), RadioHost.Volume, device?.DeviceIdentifier, radioBufferMs: 10);
+            await _radioSession.PlayAsync(new IptvChannel(station.Name, station.Stream, "Radio", station.Logo, station.Id), RadioHost.Volume, device?.DeviceIdentifier, bufferSeconds: 10);
             if (request == _radioRequest && _currentMode == HostMode.Radio && !_radioClosing)
                 _radioMetadataTimer.Start();
         }
