@@ -260,7 +260,7 @@ public partial class MainWindow
             (JukeboxRightLightTube, JukeboxWalnutRightTubeDetails, JukeboxWalnutRightTubeReactiveFace, JukeboxWalnutRightTubeGlowEffect)
         })
         {
-            tube.Child = Fill(details, Frame(face, null, null, radius: 24));
+            tube.Child = Fill(details, Frame(face, null, "#FFB524", radius: 24));
             face.Margin = new Thickness(6);
             face.Opacity = glow.Opacity = glow.ShadowDepth = 0;
             face.Effect = glow;
@@ -491,12 +491,7 @@ public partial class MainWindow
         JukeboxWalnutFooterConsole.Margin = new Thickness(0, 10, 0, 0);
         JukeboxWalnutFooterConsole.SetValue(TextElement.ForegroundProperty, Paint("#FFF1D1"));
 
-        // Buttons no skin code styles take the shared jukebox button style; gaps between the buttons that stand in rows.
-        foreach (var button in neonChips.Concat([JukeboxNeonSongsViewButton, JukeboxNeonAlbumsViewButton, JukeboxNeonAlphabeticalBrowseButton, JukeboxNeonSkinGearButton,
-            JukeboxWalnutSkinGearButton, JukeboxHeaderPodcastsModeButton, JukeboxEmptyAddFolderButton, JukeboxAddAlbumButton, JukeboxChooseAlbumArtworkButton,
-            JukeboxRestoreAlbumArtworkButton, JukeboxCloseAlbumButton, JukeboxSavePlaylistButton, JukeboxCancelPlaylistButton, JukeboxCancelPlaylistEditButton,
-            JukeboxNeonStopButton, JukeboxNeonPlayPauseButton, JukeboxNeonPlayNextButton, JukeboxWalnutStopButton, JukeboxWalnutPlayPauseButton, JukeboxWalnutPlayNextButton]))
-            button.SetResourceReference(StyleProperty, "JukeboxButton");
+        // Gaps between the buttons that stand in rows.
         foreach (var panel in new Panel[] { walnutTransport, neonTransport, (Panel)neonChips[0].Parent, (Panel)JukeboxEditPlaylistButton.Parent,
             (Panel)JukeboxAddAlbumButton.Parent, JukeboxBrowseModeButtonRow, JukeboxSkinSelectorRow, (Panel)JukeboxRepeatToggle.Parent })
             foreach (var control in panel.Children.OfType<FrameworkElement>())
