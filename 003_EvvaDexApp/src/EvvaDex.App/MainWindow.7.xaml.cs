@@ -11,22 +11,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using EvvaDex.App.Iptv;
-using EvvaDex.App.Media;
-using EvvaDex.Core.Configuration;
-using EvvaDex.Core.Events;
-using EvvaDex.Core.Iptv;
-using EvvaDex.Core.Lyrics;
 using EvvaDex.Core.Media;
-using EvvaDex.Core.Metadata;
-using EvvaDex.Core.Observability;
 using EvvaDex.Core.Playback;
-using EvvaDex.Core.Podcasts;
 using EvvaDex.Core.Queue;
-using EvvaDex.Core.Radio;
-using EvvaDex.Infrastructure.Configuration;
-using EvvaDex.Infrastructure.Media;
-using EvvaDex.Infrastructure.Persistence;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 using MediaQueueItem = EvvaDex.Core.Queue.QueueEntry;
@@ -170,7 +157,7 @@ public partial class MainWindow : Window
         }
 
         CloseJukeboxPlaylistEditor();
-        SetJukeboxIndexMode(JukeboxIndexMode.Playlists, focus: true);
+        SetJukeboxIndexMode(JukeboxIndexMode.Playlists, persist: true);
         RefreshQueueView();
         UpdateJukeboxPlaylistButtonAppearance();
         StatusText.Text = editingName is null
@@ -365,7 +352,7 @@ public partial class MainWindow : Window
             dialog.FileName,
             kind,
             null,
-            isAvailable: true);
+            IsAvailable: true);
         PlayItem(item);
     }
 
@@ -438,7 +425,7 @@ public partial class MainWindow : Window
             UpdateStagePresentation();
             if (_stageWindow is not null)
             {
-                _ = SetStagePlaybackAndSynchronizeAsync(item, position: 0);
+                _ = StartPlaybackFromBeginningAsync(item, position: 0);
             }
             StatusText.Text = item.Kind == MediaKind.Karaoke && !string.IsNullOrWhiteSpace(_karaokePitchUnavailableReason)
                 ? $"Playing karaoke pair. Tempo is ready, but Key is unavailable: {_karaokePitchUnavailableReason}"
