@@ -362,8 +362,8 @@ public partial class MainWindow : Window
     internal void SetLicencePresentation(LicenceSessionResult state)
     {
         LicenceButton.IsEnabled = state.CanUseApplication;
-        LicenceButton.Content = state.Status == LicenceSessionStatus.Trial ? "TRIAL · LICENCE" : "LICENCE";
-        LicenceButton.ToolTip = state.Status == LicenceSessionStatus.Trial
+        LicenceButton.Content = state.Status == LicenceSessionStatus.TrialActive ? "TRIAL · LICENCE" : "LICENCE";
+        LicenceButton.ToolTip = state.Status == LicenceSessionStatus.TrialActive
             ? "View your trial or activate a purchase without waiting for the trial to end"
             : "View this computer’s paid licence";
     }

@@ -2,7 +2,7 @@ namespace EvvaDex.Core.Licensing;
 
 public interface ILicenceStateStore
 {
-	Task<SavedLicence> ReadAsync(CancellationToken cancellationToken = default);
+	Task<SavedLicence?> ReadAsync(CancellationToken cancellationToken = default);
 
 	Task<bool> TryWriteAsync(
 		SavedLicence state,

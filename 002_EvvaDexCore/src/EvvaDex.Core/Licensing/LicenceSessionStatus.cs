@@ -10,6 +10,7 @@ public enum LicenceSessionStatus
 	InvalidLicence,
 	RecoveryRequired,
 	StorageUnavailable,
+	ServiceUnavailable,
 	Busy,
 	DeactivationPending,
 	Deactivated

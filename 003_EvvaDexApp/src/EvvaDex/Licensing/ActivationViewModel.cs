@@ -23,7 +23,7 @@ namespace EvvaDex.App.Licensing
         {
             _activation = activation;
             _managingPlayer = managingPlayer;
-            State = new LicenceSessionResult(LicenceSessionStatus.Missing);
+            State = new LicenceSessionResult(LicenceSessionStatus.NotActivated);
             Heading = "Welcome to EvvaDex";
             Message = "Checking this computer’s saved licence…";
         }
@@ -37,21 +37,21 @@ namespace EvvaDex.App.Licensing
         public bool IsBusy { get; private set; }
         public bool CanEdit => !IsBusy && !_disposed;
         public bool CanRefresh => _initialised && CanEdit;
-        public bool CanStartTrial => _initialised && CanEdit && Consent && State.Status == LicenceSessionStatus.Missing;
+        public bool CanStartTrial => _initialised && CanEdit && Consent && State.Status == LicenceSessionStatus.NotActivated;
 
-        public bool CanActivate => _initialised && CanEdit && Consent && State.Status is LicenceSessionStatus.Missing
+        public bool CanActivate => _initialised && CanEdit && Consent && State.Status is LicenceSessionStatus.NotActivated
             or LicenceSessionStatus.TrialActive or LicenceSessionStatus.TrialExpired or LicenceSessionStatus.Deactivated
             && ActivationCode.Normalize(Code) is not null;
 
         public bool ShowTransfers => _activation is ILicenceTransferActivation
-            && State.Status is LicenceSessionStatus.Activated or LicenceSessionStatus.DeactivationPending or LicenceSessionStatus.Deactivated;
+            && State.Status is LicenceSessionStatus.PaidActive or LicenceSessionStatus.DeactivationPending or LicenceSessionStatus.Deactivated;
         public bool CanPrepareTransfer => _managingPlayer && _initialised && CanEdit && ShowTransfers
-            && State.Status == LicenceSessionStatus.Activated
+            && State.Status == LicenceSessionStatus.PaidActive
             && State.TransfersUsed is >= 0 and < 4;
         public bool CanDeactivate => !_managingPlayer && _initialised && CanEdit && Consent
             && ShowTransfers
             && (State.Status == LicenceSessionStatus.DeactivationPending
-                || (State.Status == LicenceSessionStatus.Activated
+                || (State.Status == LicenceSessionStatus.PaidActive
                     && State.TransfersUsed is >= 0 and < 4))
             && ActivationCode.Normalize(Code) is not null;
         public bool CanUseTransferButton => _managingPlayer ? CanPrepareTransfer : CanDeactivate;
@@ -183,15 +183,15 @@ namespace EvvaDex.App.Licensing
             State = state;
             (Heading, Message) = state.Status switch
             {
-                LicenceSessionStatus.Missing => ("Your music. Your stage.", "Start the full five-day trial, or enter the code from your purchase email."),
+                LicenceSessionStatus.NotActivated => ("Your music. Your stage.", "Start the full five-day trial, or enter the code from your purchase email."),
                 LicenceSessionStatus.TrialActive => ("Your full-feature trial is ready", state.TrialEndsAt is { } end ? $"Trial ends {end.ToLocalTime():dd MMM yyyy, HH:mm zzz}. All three modes and the included skins are available." : "Your saved trial is active. All three modes and the included skins are available."),
-                LicenceSessionStatus.Activated => ("EvvaDex is yours", "This computer is activated. Your paid app works offline and does not expire when optional email support ends."),
+                LicenceSessionStatus.PaidActive => ("EvvaDex is yours", "This computer is activated. Your paid app works offline and does not expire when optional email support ends."),
                 LicenceSessionStatus.DeactivationPending => ("Finish this computer’s transfer", "Deactivation is awaiting confirmation. Playback is locked on this computer. Enter your purchase code and choose Retry deactivation below; your library and playlists are safe."),
                 LicenceSessionStatus.Deactivated => ("This computer is deactivated", "You can now activate the new computer with your purchase code. Your music, catalogue and playlists have not been removed from this computer."),
                 LicenceSessionStatus.TrialExpired => ("Your five-day trial has finished", "Activate a purchase to continue. Your music, catalogue and saved playlists have not been removed."),
-                LicenceSessionStatus.ClockRollbackDetected => ("Please check this computer’s clock", "Set the correct date and time, then choose Check again. If this continues, contact support; do not delete your licence files."),
+                LicenceSessionStatus.ClockChanged => ("Please check this computer’s clock", "Set the correct date and time, then choose Check again. If this continues, contact support; do not delete your licence files."),
                 LicenceSessionStatus.InvalidLicence => ("This licence could not be verified", "Use Check again, or contact support@singalong.example. Do not delete your licence files or media."),
-                LicenceSessionStatus.PersistenceUnavailable => ("Your licence could not be saved", "Check that your Windows account can save EvvaDex settings, then choose Check again. Contact support if this continues."),
+                LicenceSessionStatus.StorageUnavailable => ("Your licence could not be saved", "Check that your Windows account can save EvvaDex settings, then choose Check again. Contact support if this continues."),
                 LicenceSessionStatus.Busy => ("Another licence check is in progress", "Close any other EvvaDex window, then choose Check again."),
                 _ => ("Your saved licence needs attention", "Use Check again, or contact support@singalong.example. Your media and playlists have not been removed; do not delete your licence files.")
             };

@@ -1,0 +1,6 @@
+namespace EvvaDex.Core.Licensing;
+
+public interface ILicenceTransferActivation
+{
+	Task<LicenceActivationResult> DeactivateAsync(string code, CancellationToken cancellationToken);
+}
