@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using EvvaDex.Core;
 using EvvaDex.Infrastructure;
-using EvvaDex.Infrastructure.Media;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
 
@@ -232,7 +231,7 @@ public partial class MainWindow
             _iptvWindow.Hide();
             return;
         }
-        if (_iptvWindow.Mode == IptvPresentationMode.EmbeddedPreview)
+        if (_iptvWindow.Mode == IptvPresentationMode.Preview)
         {
             _iptvWindow.PositionPreview(IptvHost.PreviewSurface);
             return;
@@ -385,7 +384,7 @@ public partial class MainWindow
         _jukeboxLightFinishReady = true;
         foreach (string prefix in new[] { "JukeboxClassicChaseStage", "JukeboxNeonChaseStage" })
             for (int index = 0; index < 6; index++)
-                foreach (var path in ((Canvas)FindName(prefix + index)).Children.OfType<Path>())
+                foreach (var path in ((Canvas)FindName(prefix + index)).Children.OfType<System.Windows.Shapes.Path>())
                 {
                     var source = ((SolidColorBrush)path.Stroke).Color;
                     path.Stroke = JukeboxLightFinish.CreateTrail(source, path.Data.Bounds);

@@ -11,8 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using EvvaDex.Infrastructure.Audio;
-using EvvaDex.Infrastructure.Streaming;
 using EvvaDex.Core.Media;
 using EvvaDex.Infrastructure;
 using LibVLCSharp.Shared;
@@ -52,7 +50,7 @@ public partial class MainWindow : Window
         {
             if (!_mediaIsFullscreen) return;
             if (command == "exit") ExitMediaFullscreen();
-            else MediaPlayerCommandRequested(command);
+            else MediaHost_Command(_mediaFullscreenControls, command);
         };
         PreviewKeyDown += MediaFullscreen_KeyDown;
         Closing += (_, _) => ExitMediaFullscreen();
@@ -105,7 +103,7 @@ public partial class MainWindow : Window
             if (controls != null && !controls.IsInteractiveKeyTarget(controlKeyTarget, true) &&
                 !controls.IsInteractiveKeyTarget(Keyboard.FocusedElement as DependencyObject, true))
             {
-                if (!e.IsRepeat) MediaPlayerCommandRequested("play");
+                if (!e.IsRepeat) MediaHost_Command(controls, "play");
                 e.Handled = true;
             }
         }
@@ -220,7 +218,7 @@ public partial class MainWindow : Window
         MediaPlayerHost.QueueList.ItemsSource = QueueItems;
         MediaPlayerHost.OutputDevices.ItemsSource = AudioDevices;
         MediaPlayerHost.PlaylistSelector.ItemsSource = PlaylistNames;
-        MediaPlayerHost.CommandRequested += MediaPlayerCommandRequested;
+        MediaPlayerHost.CommandRequested += command => MediaHost_Command(MediaPlayerHost, command);
         MediaPlayerHost.SkinChanged += MediaPlayerSkinChanged;
         MediaPlayerHost.AmbientMusicToggle.Checked += (_, _) => SaveMusicAmbientPreference();
         MediaPlayerHost.AmbientMusicToggle.Unchecked += (_, _) => SaveMusicAmbientPreference();
@@ -406,7 +404,7 @@ public partial class MainWindow : Window
         _mediaLibraryCards.Clear();
         foreach (var item in filtered.Skip(_mediaPage * MediaLibraryPageSize).Take(MediaLibraryPageSize))
             _mediaLibraryCards.Add(new MediaLibraryCard(item,
-                item.Kind == MediaKind.Music
+                item.Kind == MediaKind.Audio
                     ? ResolveJukeboxPlaybackArtworkPath(item)
                     : item.ArtworkPath));
         MediaPlayerHost.LibraryList.SelectedItem = _mediaLibraryCards.FirstOrDefault(card =>
