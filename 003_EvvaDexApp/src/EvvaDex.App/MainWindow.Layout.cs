@@ -346,7 +346,7 @@ public partial class MainWindow
         }
         JukeboxNeonPlaylistList.MaxHeight = 110;
         JukeboxNeonPlaylistList.ItemsSource = PlaylistNames;
-        JukeboxNeonBrowseBranch.Children.Add(Column(Hint(JukeboxNeonSearchBox, new TextBlock { Text = "SEARCH SONGS, ARTISTS, ALBUMS" }),
+        JukeboxNeonBrowseBranch.Children.Add(Column(JukeboxNeonSearchBox,
             Fill(new WrapPanel(), neonChips), Fill(new UniformGrid { Columns = 2 }, JukeboxNeonSongsViewButton, JukeboxNeonAlbumsViewButton),
             JukeboxNeonAlphabeticalBrowseButton, JukeboxNeonPlaylistList));
         JukeboxBrowseNavigationFrame.Child = Fill(new UniformGrid { Columns = 3 }, JukeboxAlphabeticalBrowseButton, JukeboxGenreBrowseButton, JukeboxPlaylistsBrowseButton);
@@ -367,7 +367,7 @@ public partial class MainWindow
             At(JukeboxEmptyLibraryPanel, 1), At(JukeboxNowPlayingBorder, 2), At(JukeboxAlbumDetailPanel, 1, 0, 2));
         Fill(Lines(JukeboxCentreHeader, [], auto, star, auto), Fill(JukeboxCentreTitlePanel, JukeboxCentreHeading, JukeboxLibrarySummary,
             Fill(JukeboxBrowseModeButtonRow, JukeboxSongsViewButton, JukeboxAlbumsViewButton)), At(JukeboxHeroSearchPanel, 0, 1), At(JukeboxAddSelectionButton, 0, 2));
-        Frame(JukeboxHeroSearchPanel, Fill(Lines(new Grid(), [], star, star), Hint(JukeboxArtistSearchBox, new TextBlock { Text = "SEARCH BY ARTIST" }),
+        Frame(JukeboxHeroSearchPanel, Fill(Lines(new Grid(), [], star, star), JukeboxArtistSearchBox,
             At(Hint(JukeboxTitleSearchBox, JukeboxTitleSearchPlaceholder), 0, 1)), "JukeboxRaisedBrush", radius: 18, padding: 5);
         JukeboxHeroSearchPanel.VerticalAlignment = JukeboxAddSelectionButton.VerticalAlignment = VerticalAlignment.Center;
         foreach (var list in new[] { JukeboxLibraryList, JukeboxAlbumList, JukeboxAlbumTrackList, JukeboxQueueList, JukeboxNeonPlaylistList })
@@ -520,7 +520,8 @@ public partial class MainWindow
         JukeboxGenericNowPlayingLabel.Text = "NOW PLAYING";
         JukeboxGenericUpNextLabel.Text = "UP NEXT";
 
-        // Lists no code fills, and the second copies of jukebox controls, which follow the first.
+        // Lists no code fills, and the second copies of jukebox controls, which follow the first (seek and volume go back
+        // through the slider handlers that ConnectLayoutEvents wires; only the Neon volume slider has none).
         LibraryList.ItemsSource = VisibleMedia;
         QueueList.ItemsSource = QueueItems;
         PlaylistSelector.ItemsSource = PlaylistNames;
@@ -531,10 +532,10 @@ public partial class MainWindow
         foreach (var slider in new[] { JukeboxNeonPlaybackSlider, JukeboxWalnutPlaybackSlider })
         {
             BindHost(slider, RangeBase.MaximumProperty, JukeboxPlaybackSlider, nameof(Slider.Maximum));
-            BindHost(slider, RangeBase.ValueProperty, JukeboxPlaybackSlider, nameof(Slider.Value), BindingMode.TwoWay);
+            BindHost(slider, RangeBase.ValueProperty, JukeboxPlaybackSlider, nameof(Slider.Value));
         }
         foreach (var slider in new[] { JukeboxVolumeSlider, JukeboxNeonVolumeSlider, JukeboxWalnutVolumeSlider })
-            BindHost(slider, RangeBase.ValueProperty, VolumeSlider, nameof(Slider.Value), BindingMode.TwoWay);
+            BindHost(slider, RangeBase.ValueProperty, VolumeSlider, nameof(Slider.Value), slider == JukeboxNeonVolumeSlider ? BindingMode.TwoWay : BindingMode.OneWay);
 
         ConnectLayoutEvents();
 
