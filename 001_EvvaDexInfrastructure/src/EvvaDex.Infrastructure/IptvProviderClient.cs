@@ -93,7 +93,8 @@ public sealed class IptvProviderClient
         var address = new Uri(ValidateServer(login.Server), "player_api.php?username=" + Uri.EscapeDataString(login.Username) +
             "&password=" + Uri.EscapeDataString(login.Password) + (action is null ? "" : "&action=" + action));
         using var response = await Http.GetAsync(address, token);
-        if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new UnauthorizedAccessException("Login rejected.");
+        // Only the login check reports a rejected login; the season list's handler catches HttpRequestException, not this.
+        if (action is null && response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new UnauthorizedAccessException("Login rejected.");
         response.EnsureSuccessStatusCode();
         await using var body = await response.Content.ReadAsStreamAsync(token);
         return await JsonDocument.ParseAsync(body, cancellationToken: token);
