@@ -46,7 +46,7 @@ public sealed class HttpLicenceIssuer : IDisposable
             using var response = await _http.PostAsJsonAsync(_server, request, JsonOptions, cancellationToken);
             if ((int)response.StatusCode >= 500) return (ActivationReplyStatus.ServiceUnavailable, null);
             var reply = await response.Content.ReadFromJsonAsync<Reply>(JsonOptions, cancellationToken);
-            return reply is null ? (ActivationReplyStatus.InvalidResponse, null) : (reply.Status, reply.Licence);
+            return reply?.Status is { } status && Enum.IsDefined(status) ? (status, reply.Licence) : (ActivationReplyStatus.InvalidResponse, null);
         }
         catch (HttpRequestException)
         {
@@ -64,5 +64,5 @@ public sealed class HttpLicenceIssuer : IDisposable
 
     private sealed record Request(string Action, string DeviceId, string? Code = null, string? TransferId = null);
 
-    private sealed record Reply(ActivationReplyStatus Status, string? Licence);
+    private sealed record Reply(ActivationReplyStatus? Status, string? Licence);
 }
