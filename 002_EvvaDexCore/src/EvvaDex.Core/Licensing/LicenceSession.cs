@@ -63,6 +63,10 @@ public sealed class LicenceSession(SignedLicenceVerifier verifier, ILicenceState
 		{
 			return (null, new LicenceSessionResult(LicenceSessionStatus.RecoveryRequired));
 		}
+		catch (UnauthorizedAccessException)
+		{
+			return (null, new LicenceSessionResult(LicenceSessionStatus.StorageUnavailable));
+		}
 	}
 
 	private LicenceSessionResult Evaluate(SavedLicence saved, DateTimeOffset now)
