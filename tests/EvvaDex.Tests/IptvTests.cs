@@ -1,8 +1,7 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Web;
 using EvvaDex.Core;
 using EvvaDex.Infrastructure;
 
@@ -13,7 +12,7 @@ public sealed class IptvTests
     [Fact]
     public async Task PlaylistFromAddressGivesGuideGroupsLogosAndSkipsBrokenEntries()
     {
-        using var server = new Loopback(_ => (200, """
+        using var server = new LoopbackServer(_ => LoopbackReply.Text("audio/x-mpegurl", """
             #EXTM3U url-tvg="http://127.0.0.1:9/guide.xml"
             #EXTINF:-1 tvg-id="news1.example" tvg-name="News One" tvg-logo="http://127.0.0.1:9/logo.png" group-title="News",News One
             http://127.0.0.1:9/stream/news1.ts
@@ -23,7 +22,7 @@ public sealed class IptvTests
             not an address
             #EXTINF:-1,No address
             """));
-        var playlist = await new IptvSourceLoader().LoadAsync(new Uri(server.Base, "list.m3u"), CancellationToken.None);
+        var playlist = await new IptvSourceLoader().LoadAsync(new Uri(server.Root, "list.m3u"), CancellationToken.None);
 
         Assert.Equal(new Uri("http://127.0.0.1:9/guide.xml"), playlist.GuideSource);
         Assert.Equal(2, playlist.SkippedEntries);
@@ -67,7 +66,7 @@ public sealed class IptvTests
     public async Task ProviderLibraryGivesScopedChannelsSeasonsAndGuideWithoutPassword()
     {
         using var server = Provider();
-        var login = new IptvProviderLogin(server.Base.AbsoluteUri, "viewer", "p4ss/word");
+        var login = new IptvProviderLogin(server.Root.AbsoluteUri, "viewer", "p4ss/word");
         var client = new IptvProviderClient();
 
         var library = await client.LoadLibraryAsync(login, CancellationToken.None);
@@ -76,8 +75,8 @@ public sealed class IptvTests
         var movie = Assert.Single(library.Movies.Channels);
         var show = Assert.Single(library.Series);
         Assert.Equal(("News One", "News", true, "live:101"), (live.Name, live.Group, live.IsLive, live.TvgId));
-        Assert.Equal(new Uri(server.Base, "live/viewer/p4ss%2Fword/101.ts"), live.Stream);
-        Assert.Equal(("Films", false, new Uri(server.Base, "movie/viewer/p4ss%2Fword/201.mp4")), (movie.Group, movie.IsLive, movie.Stream));
+        Assert.Equal(new Uri(server.Root, "live/viewer/p4ss%2Fword/101.ts"), live.Stream);
+        Assert.Equal(("Films", false, new Uri(server.Root, "movie/viewer/p4ss%2Fword/201.mp4")), (movie.Group, movie.IsLive, movie.Stream));
         Assert.Equal(new IptvSeries("301", "Show", "Drama", null), show);
         Assert.All(new[] { live, movie }, c => Assert.StartsWith("v2:" + IptvProviderClient.Scope(login) + ":", c.FavouriteKey));
         Assert.DoesNotContain("p4ss", live.FavouriteKey + movie.FavouriteKey + IptvProviderClient.Scope(login));
@@ -87,7 +86,7 @@ public sealed class IptvTests
         var season = Assert.Single(await client.LoadSeasonsAsync(login, show, CancellationToken.None));
         var episode = Assert.Single(season.Episodes);
         Assert.Equal((1, "Pilot", false), (season.Number, episode.Name, episode.IsLive));
-        Assert.Equal(new Uri(server.Base, "series/viewer/p4ss%2Fword/4001.mkv"), episode.Stream);
+        Assert.Equal(new Uri(server.Root, "series/viewer/p4ss%2Fword/4001.mkv"), episode.Stream);
 
         var programme = Assert.Single(await client.LoadGuideAsync(login, live, CancellationToken.None));
         Assert.Equal(("Headlines", "Top stories"), (programme.Title, programme.Description));
@@ -102,9 +101,9 @@ public sealed class IptvTests
     [InlineData(200, "[]", typeof(InvalidOperationException))]
     public async Task ProviderLoginErrorsFollowTheViewsContract(int status, string body, Type expected)
     {
-        using var server = new Loopback(_ => (status, body));
+        using var server = new LoopbackServer(_ => LoopbackReply.Text("application/json", body, status));
         var error = await Assert.ThrowsAnyAsync<Exception>(() =>
-            new IptvProviderClient().LoadLibraryAsync(new IptvProviderLogin(server.Base.AbsoluteUri, "viewer", "x"), CancellationToken.None));
+            new IptvProviderClient().LoadLibraryAsync(new IptvProviderLogin(server.Root.AbsoluteUri, "viewer", "x"), CancellationToken.None));
         Assert.IsAssignableFrom(expected, error);
     }
 
@@ -129,11 +128,11 @@ public sealed class IptvTests
         Assert.Equal(["Drama", "News", "sport"], IptvGroupOrdering.Order(groups, false));
     }
 
-    private static Loopback Provider() => new(request =>
+    private static LoopbackServer Provider() => new(path =>
     {
-        var query = request.QueryString;
-        if (query["username"] != "viewer" || query["password"] != "p4ss/word") return (200, """{"user_info":{"auth":0}}""");
-        return (200, query["action"] switch
+        var query = HttpUtility.ParseQueryString(path[(path.IndexOf('?') + 1)..]);
+        if (query["username"] != "viewer" || query["password"] != "p4ss/word") return LoopbackReply.Text("application/json", """{"user_info":{"auth":0}}""");
+        return LoopbackReply.Text("application/json", query["action"] switch
         {
             null => """{"user_info":{"auth":1,"status":"Active","exp_date":"1767225600"},"server_info":{}}""",
             "get_live_categories" => """[{"category_id":"1","category_name":"News"}]""",
@@ -147,34 +146,4 @@ public sealed class IptvTests
             _ => "[]",
         });
     });
-
-    /// <summary>A loopback HttpListener on a free port of 127.0.0.1.</summary>
-    private sealed class Loopback : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public Uri Base { get; }
-
-        public Loopback(Func<HttpListenerRequest, (int Status, string Body)> reply)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Base = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-            probe.Stop();
-            _listener.Prefixes.Add(Base.AbsoluteUri);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    var (status, body) = reply(context.Request);
-                    context.Response.StatusCode = status;
-                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
-    }
 }

@@ -1,8 +1,5 @@
 using System.Buffers.Text;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using EvvaDex.Core.Licensing;
 using EvvaDex.Infrastructure.Licensing;
@@ -58,9 +55,10 @@ public sealed class LicensingTests : IDisposable
     public async Task Deactivation_StaysPendingAfterAFailedRequestAndRetriesWithTheSameTransferId()
     {
         var store = new FakeStore { Saved = PaidLicence() };
-        using var listener = Listen(out var address);
-        var served = ServeAsync(listener, (503, ""), (200, "{\"status\":\"Accepted\"}"));
-        using var issuer = Issuer(address);
+        var replies = new Queue<LoopbackReply>([LoopbackReply.Text("text/plain", "", 503), LoopbackReply.Text("application/json", "{}"),
+            LoopbackReply.Text("application/json", "{\"status\":\"Accepted\"}")]);
+        using var server = new LoopbackServer(_ => replies.Dequeue());
+        using var issuer = Issuer(server.Root.AbsoluteUri);
         var activation = new LicenceActivation(Session(store), issuer, Device);
 
         var paid = await activation.CheckAsync(default);
@@ -70,12 +68,13 @@ public sealed class LicensingTests : IDisposable
         Assert.Equal((LicenceSessionStatus.DeactivationPending, ActivationReplyStatus.ServiceUnavailable), (failed.Licence.Status, failed.RequestStatus));
         Assert.Equal(LicenceSessionStatus.DeactivationPending, (await activation.CheckAsync(default)).Status);
         var transferId = store.Saved.PendingTransferId;
+        Assert.Equal(ActivationReplyStatus.InvalidResponse, (await activation.DeactivateAsync(FormOnlyCode, default)).RequestStatus);
 
         var retried = await activation.DeactivateAsync(FormOnlyCode, default);
         Assert.Equal((LicenceSessionStatus.Deactivated, ActivationReplyStatus.Accepted), (retried.Licence.Status, retried.RequestStatus));
-        var requests = await served;
         Assert.NotNull(transferId);
-        Assert.All(requests, request => Assert.Equal(transferId, JsonDocument.Parse(request).RootElement.GetProperty("transferId").GetString()));
+        Assert.Equal(3, server.Bodies.Count);
+        Assert.All(server.Bodies, request => Assert.Equal(transferId, JsonDocument.Parse(request).RootElement.GetProperty("transferId").GetString()));
     }
 
     [Fact]
@@ -137,7 +136,7 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public async Task Issuer_ReadsTheStandInServersRefusalAsRejected()
     {
-        var port = FreePort();
+        var port = LoopbackServer.FreePort();
         using var stop = new CancellationTokenSource();
         var server = LicenceServer.Program.RunAsync(port, stop.Token);
         using var issuer = Issuer($"http://127.0.0.1:{port}/");
@@ -169,38 +168,6 @@ public sealed class LicensingTests : IDisposable
         Environment.SetEnvironmentVariable("EVVADEX_LICENCE_SERVER", address);
         try { return new HttpLicenceIssuer(); }
         finally { Environment.SetEnvironmentVariable("EVVADEX_LICENCE_SERVER", null); }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    private static HttpListener Listen(out string address)
-    {
-        address = $"http://127.0.0.1:{FreePort()}/";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(address);
-        listener.Start();
-        return listener;
-    }
-
-    private static async Task<List<string>> ServeAsync(HttpListener listener, params (int Status, string Body)[] replies)
-    {
-        var requests = new List<string>();
-        foreach (var (status, body) in replies)
-        {
-            var context = await listener.GetContextAsync();
-            using (var reader = new StreamReader(context.Request.InputStream)) requests.Add(await reader.ReadToEndAsync());
-            context.Response.StatusCode = status;
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-            context.Response.Close();
-        }
-        return requests;
     }
 
     private sealed class FakeStore : ILicenceStateStore

@@ -1,56 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using EvvaDex.Core;
 using EvvaDex.Infrastructure;
 
 namespace EvvaDex.Tests;
-
-/// <summary>A reply served by <see cref="LoopbackServer"/>; a Length above the body's cuts the connection short.</summary>
-internal sealed record LoopbackReply(int Status, string Type, byte[] Body, long? Length = null)
-{
-    public static LoopbackReply Text(string type, string body, int status = 200) => new(status, type, Encoding.UTF8.GetBytes(body));
-}
-
-/// <summary>An HttpListener on 127.0.0.1 with a free port; it records each request's path and query.</summary>
-internal sealed class LoopbackServer : IDisposable
-{
-    private readonly HttpListener _listener = new();
-    public Uri Root { get; }
-    public List<string> Requests { get; } = [];
-
-    public LoopbackServer(Func<string, LoopbackReply> respond)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Root = new($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
-        _listener.Prefixes.Add(Root.AbsoluteUri);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); } catch { return; }
-                var path = context.Request.Url!.PathAndQuery;
-                lock (Requests) Requests.Add(path);
-                var reply = respond(path);
-                try
-                {
-                    context.Response.StatusCode = reply.Status;
-                    context.Response.ContentType = reply.Type;
-                    context.Response.ContentLength64 = reply.Length ?? reply.Body.Length;
-                    await context.Response.OutputStream.WriteAsync(reply.Body);
-                    if (reply.Length > reply.Body.Length) context.Response.Abort(); else context.Response.Close();
-                }
-                catch (HttpListenerException) { }
-            }
-        });
-    }
-
-    public void Dispose() => _listener.Close();
-}
 
 public sealed class RadioTests
 {
@@ -67,7 +18,7 @@ public sealed class RadioTests
         new(new HttpClient(), _ => Task.FromResult<IReadOnlyList<Uri>>(servers));
 
     [Fact]
-    public async Task StationsAsync_AsksByCountryGenreAndName_ThenByTag()
+    public async Task StationsAsync_AsksByCountryGenreAndName_ThenByTag_ReadsNumbersSentAsStrings_SkipsBrokenEntries()
     {
         using var server = new LoopbackServer(_ => LoopbackReply.Text("application/json", Stations));
         using var directory = Directory(server.Root);
@@ -76,17 +27,6 @@ public sealed class RadioTests
 
         Assert.Equal(["/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&offset=0&countrycode=GB&tagExact=true&tag=jazz&name=smooth",
             "/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&tag=smooth"], server.Requests);
-        Assert.Equal(["a", "c"], stations.Select(s => s.Id));
-    }
-
-    [Fact]
-    public async Task StationsAsync_ReadsNumbersSentAsStrings_SkipsBrokenEntries_WorkingFirst()
-    {
-        using var server = new LoopbackServer(_ => LoopbackReply.Text("application/json", Stations));
-        using var directory = Directory(server.Root);
-
-        var stations = await directory.StationsAsync(new RadioQuery(null, null, null), false, default);
-
         Assert.Equal(["a", "c"], stations.Select(s => s.Id));
         var alpha = stations[0];
         Assert.Equal((128, true, 50L, "United Kingdom"), (alpha.Bitrate, alpha.Working, alpha.Popularity, alpha.Country));
@@ -166,30 +106,21 @@ public sealed class RadioTests
     }
 
     [Fact]
-    public void RadioLibrary_RemoveCustom_AlsoLeavesFavouritesAndRecent()
+    public void RadioLibrary_PlayedPutsTheStationFirstOnce_RemoveCustomAlsoLeavesFavouritesAndRecent()
     {
         var library = new RadioLibrary();
         var station = Station("mine") with { Custom = true };
         library.SaveCustom(station);
         library.ToggleFavourite(station);
+        library.Played(station);
         library.Played(Station("other"));
         library.Played(station);
+        Assert.Equal(["mine", "other"], library.Recent.Select(s => s.Id));
 
         library.RemoveCustom("mine");
 
         Assert.Empty(library.Custom);
         Assert.Empty(library.Favourites);
         Assert.Equal(["other"], library.Recent.Select(s => s.Id));
-    }
-
-    [Fact]
-    public void RadioLibrary_Played_PutsTheStationFirstOnce()
-    {
-        var library = new RadioLibrary();
-        library.Played(Station("a"));
-        library.Played(Station("b"));
-        library.Played(Station("a"));
-
-        Assert.Equal(["a", "b"], library.Recent.Select(s => s.Id));
     }
 }
