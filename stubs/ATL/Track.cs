@@ -4,7 +4,7 @@ namespace ATL;
 
 public sealed class Track
 {
-    public Track(string path, bool load = true)
+    public Track(string path, bool loadFromStorage = true)
     {
         using var file = TagLib.File.Create(path);
         var tag = file.Tag;

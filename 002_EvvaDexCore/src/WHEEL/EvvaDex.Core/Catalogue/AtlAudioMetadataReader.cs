@@ -20,7 +20,7 @@ public sealed class AtlAudioMetadataReader : IAudioMetadataReader
 
         try
         {
-            var track = new ATL.Track(Path.GetFullPath(audioFilePath), load: true);
+            var track = new ATL.Track(Path.GetFullPath(audioFilePath), loadFromStorage: true);
             var artworkPath = FindAndCacheEmbeddedArtwork(track);
 
             return new AudioMetadata(
