@@ -69,9 +69,9 @@ public sealed class WindowsVideoThumbnailLoader : IDisposable
             image.Freeze();
             return image;
         }
-        catch (Exception exception) when (exception is COMException or IOException or ArgumentException or UnauthorizedAccessException)
+        catch (Exception)
         {
-            // No thumbnail handler, no cached frame or no file: the card keeps its own artwork.
+            // No thumbnail handler, no cached frame or no file: the card keeps its own artwork. Nothing may escape: this is the loader's own thread.
             return null;
         }
         finally
