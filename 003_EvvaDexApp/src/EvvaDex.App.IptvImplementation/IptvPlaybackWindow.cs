@@ -64,16 +64,19 @@ public sealed class IptvPlaybackWindow : Window
         _status.Child = new StackPanel { Children = { _statusText, _statusButtons } };
 
         // The overlay lies over the native video; its almost clear background still takes the mouse.
-        _video.Content = new Grid
+        // VideoView shows it in a window of its own, so the mouse reaches the overlay, not this window.
+        var overlay = new Grid
         {
             Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)),
             Children = { _audioOnly, _status, Controls }
         };
+        _video.Content = overlay;
         Content = _video;
         Loaded += (_, _) => _video.MediaPlayer = player;
-        MouseMove += (_, _) => WakeControls();
-        MouseDoubleClick += (_, _) =>
+        overlay.MouseMove += (_, _) => WakeControls();
+        overlay.MouseLeftButtonDown += (_, e) =>
         {
+            if (e.ClickCount != 2) return;
             if (Mode == IptvPresentationMode.Preview) ShowPrimaryFullscreen();
             else ReturnRequested?.Invoke();
         };
