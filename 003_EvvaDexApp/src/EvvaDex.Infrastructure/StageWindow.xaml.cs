@@ -50,7 +50,9 @@ public partial class StageWindow : Window
 
         _stageMedia = LibVlcMediaFactory.Create(
             _libVlc,
-            item);
+            item,
+            disableAudio: true,
+            disableVideo: false);
 
         PrepareVideoSurface();
         _stagePlayer.Media = _stageMedia;
