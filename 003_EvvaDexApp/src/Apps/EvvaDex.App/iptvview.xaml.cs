@@ -360,14 +360,14 @@ public partial class IptvView : UserControl
             }
             else
             {
-                var source = IptvSourceLoader.ValidateSource(_playlistSource);
+                var source = IptvSourceLoader.ValidateSource(_playlistSource); var explicitGuide = string.IsNullOrWhiteSpace(GuideSourceInput.Text) ? null : IptvSourceLoader.ValidateSource(GuideSourceInput.Text);
                 var loaded = await new IptvSourceLoader().LoadAsync(source, operation.Token);
                 operation.Token.ThrowIfCancellationRequested();
                 if (loaded.Channels.Count == 0) throw new InvalidDataException();
                 var scope = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source.AbsoluteUri)));
                 _rows = loaded.Channels.Select(c => new ChannelRow(c with { IdentityScope = scope }, _favourites.Contains((c with { IdentityScope = scope }).FavouriteKey))).ToArray();
                 _filtering = true; try { Groups.ItemsSource = new[] { "All groups" }.Concat(IptvGroupOrdering.Order(_rows.Select(r => r.Group), true)).ToArray(); } finally { _filtering = false; }
-                ResetGuide(loaded.GuideSource);
+                ResetGuide(explicitGuide ?? loaded.GuideSource);
             }
             _filtering = true;
             try { SearchInput.Text = search; Groups.SelectedItem = Groups.Items.Contains(group) ? group : "All groups"; }
