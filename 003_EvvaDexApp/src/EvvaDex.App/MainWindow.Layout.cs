@@ -507,7 +507,7 @@ public partial class MainWindow
             (JukeboxBrowseHeadingPlaque, "BROWSE"), (JukeboxAlphabeticalBrowseButton, "A–Z"), (JukeboxGenreBrowseButton, "GENRE"),
             (JukeboxPlaylistsBrowseButton, "PLAYLISTS"), (JukeboxEditPlaylistButton, "EDIT PLAYLIST"), (JukeboxAddPlaylistToQueueButton, "ADD PLAYLIST TO QUEUE"),
             (JukeboxAddFolderButton, "ADD MUSIC FOLDER"), (JukeboxManageFoldersButton, "MANAGE FOLDERS"), (JukeboxSongsViewButton, "SONGS"),
-            (JukeboxAlbumsViewButton, "ALBUMS"), (JukeboxAddSelectionButton, "ADD THIS PAGE"), (JukeboxCloseAlbumButton, "CLOSE ALBUM"),
+            (JukeboxAlbumsViewButton, "ALBUMS"), (JukeboxAddSelectionButton, "ADD SELECTED"), (JukeboxCloseAlbumButton, "CLOSE ALBUM"),
             (JukeboxAddAlbumButton, "ADD WHOLE ALBUM"), (JukeboxChooseAlbumArtworkButton, "CHOOSE ARTWORK"), (JukeboxRestoreAlbumArtworkButton, "RESTORE ARTWORK"),
             (JukeboxEmptyAddFolderButton, "ADD MUSIC FOLDER"), (JukeboxNeonShuffleToggle, "SHUFFLE"), (JukeboxNeonStopButton, "■"),
             (JukeboxNeonPlayPauseButton, "▶ ❚❚"), (JukeboxNeonPlayNextButton, "⏭"), (JukeboxNeonRepeatToggle, "REPEAT"), (JukeboxNowPlayingPlaque, "NOW PLAYING"),
