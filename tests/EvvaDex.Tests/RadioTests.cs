@@ -18,15 +18,17 @@ public sealed class RadioTests
         new(new HttpClient(), _ => Task.FromResult<IReadOnlyList<Uri>>(servers));
 
     [Fact]
-    public async Task StationsAsync_AsksByCountryGenreAndName_ThenByTag_ReadsNumbersSentAsStrings_SkipsBrokenEntries()
+    public async Task StationsAsync_AsksByCountryGenreAndName_ThenByTagInTheSameCountryAndPage_ReadsNumbersSentAsStrings_SkipsBrokenEntries()
     {
         using var server = new LoopbackServer(_ => LoopbackReply.Text("application/json", Stations));
         using var directory = Directory(server.Root);
 
         var stations = await directory.StationsAsync(new RadioQuery("gb", "jazz", " Smooth "), false, default);
+        await directory.StationsAsync(new RadioQuery("gb", null, "Smooth", 100), false, default);
 
         Assert.Equal(["/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&offset=0&countrycode=GB&tagExact=true&tag=jazz&name=smooth",
-            "/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&tag=smooth"], server.Requests);
+            "/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&offset=100&countrycode=GB&name=smooth",
+            "/json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&offset=100&countrycode=GB&tag=smooth"], server.Requests);
         Assert.Equal(["a", "c"], stations.Select(s => s.Id));
         var alpha = stations[0];
         Assert.Equal((128, true, 50L, "United Kingdom"), (alpha.Bitrate, alpha.Working, alpha.Popularity, alpha.Country));

@@ -85,7 +85,7 @@ public sealed class PodcastDownloads : IDisposable
         {
             if (File.Exists(partial)) File.Delete(partial);
             if (token.IsCancellationRequested) throw new OperationCanceledException("Download cancelled.", token);
-            throw new IOException("Download failed or incomplete. Retry to restart safely.");
+            throw new IOException(failure is InvalidDataException || failure.GetType() == typeof(IOException) ? failure.Message : "Download failed or incomplete. Retry to restart safely.", failure);
         }
     }
     public static void Delete(string parent, string id)
@@ -186,9 +186,9 @@ public sealed class RadioBrowserDirectory : IRadioDirectory, IDisposable
         if (!string.IsNullOrEmpty(query.Genre)) path += "&tagExact=true&tag=" + Uri.EscapeDataString(query.Genre);
         var term = RadioStation.Text(query.Search, 100).Trim().ToLowerInvariant();
         var results = ParseStations(await GetAsync(path + (term.Length > 0 ? "&name=" + Uri.EscapeDataString(term) : ""), refresh, token));
-        if (term.Length > 0)
+        if (term.Length > 0 && string.IsNullOrEmpty(query.Genre))
         {
-            var broader = ParseStations(await GetAsync("json/stations/search?hidebroken=true&order=clickcount&reverse=true&limit=100&tag=" + Uri.EscapeDataString(term), refresh, token));
+            var broader = ParseStations(await GetAsync(path + "&tag=" + Uri.EscapeDataString(term), refresh, token));
             results = results.Concat(broader).DistinctBy(s => s.Id).OrderByDescending(s => s.Working).ThenByDescending(s => s.Popularity).Take(200).ToArray();
         }
         return results;

@@ -125,7 +125,7 @@ public partial class PodcastsView
         var cts=CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token); _download=cts; var folder=Library.DownloadFolder;
         try { DownloadStatus.Text="Downloading…"; await _downloads.DownloadAsync(episode,folder,new Progress<double?>(p=>DownloadStatus.Text=p is {} value ? $"Downloading {Math.Clamp(value,0,1):P0}" : "Downloading…"),cts.Token); var st=Library.State(episode.Id); st.Downloaded=true; st.DownloadRoot=folder; Save(); DownloadStatus.Text="Download complete"; UpdateStorage(); }
         catch(OperationCanceledException) { DownloadStatus.Text="Download cancelled"; }
-        catch(Exception ex) when(ex is not OutOfMemoryException) { DownloadStatus.Text="Download failed. Retry to restart safely."; }
+        catch(Exception ex) when(ex is not OutOfMemoryException) { DownloadStatus.Text=ex is IOException ? ex.Message : "Download failed. Retry to restart safely."; }
         finally { _download=null; cts.Dispose(); }
     }
     private void CancelDownload_Click(object s,RoutedEventArgs e)=>_download?.Cancel();
