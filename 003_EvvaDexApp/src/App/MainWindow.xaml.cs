@@ -400,6 +400,7 @@ public partial class MainWindow : Window
         {
             JukeboxArtistSearchBox?.Clear();
             JukeboxTitleSearchBox?.Clear();
+            JukeboxNeonSearchBox?.Clear();
         }
         finally
         {
@@ -413,6 +414,7 @@ public partial class MainWindow : Window
         ApplyJukeboxFilter();
         UpdateJukeboxGenreButtonAppearance();
         UpdateNeonQuickFilterAppearance();
+        UpdateNeonKeypadAppearance();
     }
 
     private void JukeboxPlaylistFilter_Click(object sender, RoutedEventArgs e)

@@ -237,6 +237,7 @@ public sealed class JukeboxArtworkLoader
         }
         catch (Exception exception) when (
             exception is IOException or
+            FileFormatException or
             UnauthorizedAccessException or
             NotSupportedException or
             ArgumentException or
