@@ -67,7 +67,7 @@ public sealed class RadioTests
     private static RadioStation Station(string id) => new(id, "Station " + id, new Uri("http://stream.test/" + id));
 
     [Fact]
-    public void RadioLibrary_RoundTripsThroughJson_AndRestoresEmptyFromNothingOrGarbage()
+    public void RadioLibrary_RoundTripsThroughJson_RestoresEmptyFromNothing_AndRefusesGarbage()
     {
         var library = new RadioLibrary();
         library.SaveCustom(Station("x") with { Custom = true, Logo = new Uri("https://logo.test/x.png"), Tags = "news" });
@@ -79,8 +79,9 @@ public sealed class RadioTests
         Assert.Equal(library.Custom, restored.Custom);
         Assert.Equal(library.Favourites, restored.Favourites);
         Assert.Equal(library.Recent, restored.Recent);
-        foreach (var saved in new[] { null, "", "{not json" })
+        foreach (var saved in new[] { null, "" })
             Assert.Empty(RadioLibrary.Restore(saved).Custom);
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => RadioLibrary.Restore("{not json"));
     }
 
     [Fact]

@@ -14,8 +14,8 @@ public sealed class RadioLibrary
 	public static RadioLibrary Restore(string? saved)
 	{
 		if (string.IsNullOrWhiteSpace(saved)) return new();
-		try { return JsonSerializer.Deserialize<RadioLibrary>(saved) ?? new(); }
-		catch (JsonException) { return new(); }
+		// Saved data that cannot be read throws JsonException, so the caller can keep it rather than save an empty library over it.
+		return JsonSerializer.Deserialize<RadioLibrary>(saved) ?? new();
 	}
 
 	public string Serialize() => JsonSerializer.Serialize(this);

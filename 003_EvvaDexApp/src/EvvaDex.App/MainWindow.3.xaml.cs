@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         };
         RadioHost.SaveLibrary = json =>
         {
-            if (!_storeReady)
+            if (!_storeReady || _radioStorageLocked)
                 return false;
             try
             {
@@ -511,7 +511,13 @@ public partial class MainWindow : Window
                 StopPlayback();
             if (!_radioRestored && _storeReady)
             {
-                RadioHost.Restore(_store.GetSetting("radio-library-v1"));
+                try { RadioHost.Restore(_store.GetSetting("radio-library-v1")); }
+                catch (System.Text.Json.JsonException)
+                {
+                    // Preserve the saved stations rather than replacing them with an empty library.
+                    _radioStorageLocked = true;
+                    StatusText.Text = "Saved Radio stations could not be read. Existing data has been preserved.";
+                }
                 RadioHost.SetSkin(_store.GetSetting("radio-skin-v1"));
                 _radioRestored = true;
             }

@@ -125,6 +125,7 @@ public partial class MainWindow
     private bool _radioMetadataBusy;
     private int _radioRequest;
     private bool _radioRestored;
+    private bool _radioStorageLocked;
     private IptvPlaybackSession? _radioSession;
 
     // Podcasts
