@@ -60,7 +60,7 @@ public sealed partial class AlbumGroupingService
             .Where(track => HasText(track.Media.AlbumTitle))
             .ToArray();
 
-        var featuredArtistsByLocation = taggedTracks
+        var albumArtistsByLocation = taggedTracks
             .Where(track => HasText(track.Media.AlbumArtist))
             .GroupBy(
                 track => AlbumLocationKey(track),
@@ -73,7 +73,7 @@ public sealed partial class AlbumGroupingService
                     .ToArray(),
                 StringComparer.Ordinal);
 
-        var leafFallbackArtistsByLocation = taggedTracks
+        var trackArtistsByLocation = taggedTracks
             .Where(track => !HasText(track.Media.AlbumArtist))
             .GroupBy(
                 track => AlbumLocationKey(track),
@@ -95,7 +95,7 @@ public sealed partial class AlbumGroupingService
             var artistKey = NormalizeKey(track.Media.AlbumArtist);
             var locationKey = AlbumLocationKey(track);
 
-            featuredArtistsByLocation.TryGetValue(locationKey, out var knownArtists);
+            albumArtistsByLocation.TryGetValue(locationKey, out var knownArtists);
             if (knownArtists is { Length: > 1 })
             {
                 artistKey = $"COMPILATION{KeySeparator}{track.Folder.Key}";
@@ -107,7 +107,7 @@ public sealed partial class AlbumGroupingService
                 {
                     artistKey = knownArtists[0];
                 }
-                else if (leafFallbackArtistsByLocation.TryGetValue(locationKey, out var artistsAtLocation) &&
+                else if (trackArtistsByLocation.TryGetValue(locationKey, out var artistsAtLocation) &&
                          artistsAtLocation.Length > 1)
                 {
                     artistKey = $"COMPILATION{KeySeparator}{track.Folder.Key}";
@@ -139,7 +139,7 @@ public sealed partial class AlbumGroupingService
         IReadOnlyList<TrackDescriptor> tracks,
         Dictionary<TrackDescriptor, GroupAssignment> assignments)
     {
-        var folderKeysByTaggedAlbumKey = assignments
+        var albumKeysByFolderKey = assignments
             .GroupBy(pair => pair.Key.Folder.Key, StringComparer.Ordinal)
             .ToDictionary(
                 group => group.Key,
@@ -155,12 +155,12 @@ public sealed partial class AlbumGroupingService
 
         foreach (var track in untaggedTracks)
         {
-            if (folderKeysByTaggedAlbumKey.TryGetValue(track.Folder.Key, out var existingAlbums) &&
-                existingAlbums.Length == 1)
+            if (albumKeysByFolderKey.TryGetValue(track.Folder.Key, out var albumKeysInFolder) &&
+                albumKeysInFolder.Length == 1)
             {
                 assignments.Add(
                     track,
-                    new GroupAssignment(existingAlbums[0], AlbumGroupSource.EmbeddedTags));
+                    new GroupAssignment(albumKeysInFolder[0], AlbumGroupSource.EmbeddedTags));
             }
         }
 

@@ -102,14 +102,14 @@ public static class JukeboxBrowseText
 			}
 		}
 
-		var legacySeparator = value.IndexOf(" - ", StringComparison.Ordinal);
-		if (legacySeparator <= 0)
+		var firstSeparator = value.IndexOf(" - ", StringComparison.Ordinal);
+		if (firstSeparator <= 0)
 			return value;
 
-		var secondSeparator = value.IndexOf(" - ", legacySeparator + 3, StringComparison.Ordinal);
-		var prefix = value[..legacySeparator].Trim();
+		var secondSeparator = value.IndexOf(" - ", firstSeparator + 3, StringComparison.Ordinal);
+		var prefix = value[..firstSeparator].Trim();
 		var digitCount = prefix.Count(char.IsDigit);
-		var hasTwoSeparators = secondSeparator > legacySeparator + 3;
+		var hasTwoSeparators = secondSeparator > firstSeparator + 3;
 		var numericTrackPrefix = hasTwoSeparators &&
 			int.TryParse(prefix, out var trackNumber) &&
 			trackNumber is >= 1 and <= 99;
@@ -121,7 +121,7 @@ public static class JukeboxBrowseText
 		if (!numericTrackPrefix && !textPrefix)
 			return value;
 
-		return value[(legacySeparator + 3)..].Trim();
+		return value[(firstSeparator + 3)..].Trim();
 	}
 
 	private static bool TrySplitSceneStyleTitle(
