@@ -69,7 +69,7 @@ public sealed class IptvProviderClient
         if (channel.TvgId?.StartsWith("live:", StringComparison.Ordinal) != true) return [];
         using var reply = await GetAsync(login, "get_short_epg&stream_id=" + Uri.EscapeDataString(channel.TvgId[5..]), token);
         if (reply.RootElement.ValueKind != JsonValueKind.Object || !reply.RootElement.TryGetProperty("epg_listings", out var listings)) return [];
-        return Items(listings).Select(l => (Item: l, Start: Seconds(Text(l, "start_timestamp")), End: Seconds(Text(l, "stop_timestamp"))))
+        return Items(listings).Select(l => (Item: l, Start: FromUnixSeconds(Text(l, "start_timestamp")), End: FromUnixSeconds(Text(l, "stop_timestamp"))))
             .Where(l => l.Start is not null && l.End is not null)
             .Select(l => new IptvProgramme(Decode(Text(l.Item, "title")), l.Start!.Value, l.End!.Value, "", Decode(Text(l.Item, "description"))))
             .OrderBy(p => p.Start).ToArray();
@@ -117,7 +117,7 @@ public sealed class IptvProviderClient
 
     private static Uri? Address(string? value) => Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https" ? uri : null;
 
-    private static DateTimeOffset? Seconds(string? value) => long.TryParse(value, out var seconds) ? DateTimeOffset.FromUnixTimeSeconds(seconds) : null;
+    private static DateTimeOffset? FromUnixSeconds(string? value) => long.TryParse(value, out var seconds) ? DateTimeOffset.FromUnixTimeSeconds(seconds) : null;
 
     private static string Decode(string? value)
     {

@@ -77,7 +77,7 @@ public sealed class PodcastDownloads : IDisposable
                 }
                 await output.FlushAsync(deadline.Token).ConfigureAwait(false);
             }
-            if (total == 0 || (response.Content.Headers.ContentLength is { } ex && total != ex)) throw new IOException("Incomplete episode download.");
+            if (total == 0 || (response.Content.Headers.ContentLength is { } contentLength && total != contentLength)) throw new IOException("Incomplete episode download.");
             File.Move(partial, target, true);
             progress.Report(1);
         }
@@ -92,8 +92,8 @@ public sealed class PodcastDownloads : IDisposable
     {
         var file = PathFor(parent, id);
         if (File.Exists(file)) File.Delete(file);
-        var party = PathFor(parent, id, true);
-        if (File.Exists(party)) File.Delete(party);
+        var partial = PathFor(parent, id, true);
+        if (File.Exists(partial)) File.Delete(partial);
     }
     public static long Usage(string parent)
     {
