@@ -13,7 +13,7 @@ namespace EvvaDex.App;
 public partial class MainWindow
 {
     /// <summary>
-    /// Builds the window from the control fields of MainWindow.8.xaml.cs (there is no MainWindow.xaml): places them,
+    /// Builds the window from the control fields of MainWindow.NamedControls.cs (there is no MainWindow.xaml): places them,
     /// sets the lists, wires the handlers and tags the children ConnectLayoutEvents generates.
     /// Sizes and colours that the skin code sets whenever it runs are left to it.
     /// </summary>
@@ -224,7 +224,7 @@ public partial class MainWindow
         // Jukebox cabinet: Classic backdrop, glow, shell (decoration, header, content), Classic arch and crown lights on top.
         JukeboxModeView.Resources.MergedDictionaries.Add(new ResourceDictionary
         {
-            Source = new Uri("pack://application:,,,/EvvaDex;component/EvvaDex.App/JukeboxResources.xaml", UriKind.Absolute)
+            Source = new Uri("pack://application:,,,/EvvaDex;component/JukeboxResources.xaml", UriKind.Absolute)
         });
         JukeboxModeView.SetResourceReference(TextElement.ForegroundProperty, "JukeboxTextBrush");
         JukeboxModeView.Children.Add(Fill(JukeboxSkinCanvas, JukeboxClassicOuterBackdrop, Frame(JukeboxAmbientGlow, null, "JukeboxShellBrush", radius: 40),
