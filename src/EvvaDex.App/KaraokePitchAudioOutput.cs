@@ -215,7 +215,7 @@ internal sealed class KaraokePitchAudioOutput : IDisposable
             semitones = 0F;
         }
 
-        _pitchEffect.PitchSemitones = Math.Clamp(semitones, -6F, 6F);
+        _pitchEffect.PitchSemitones = Math.Clamp(semitones, KaraokePlaybackSettings.MinimumKeySemitones, KaraokePlaybackSettings.MaximumKeySemitones);
     }
 
     public void RequestIdle()

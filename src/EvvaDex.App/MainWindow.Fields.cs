@@ -103,7 +103,7 @@ public partial class MainWindow
     private bool _karaokeHostReady;
     private bool _refreshingKaraokeCatalogue;
     private SoundStudioWindow? _soundStudioWindow;
-    private DispatcherTimer? _studioMeters;
+    private DispatcherTimer? _studioMeterTimer;
     private MicrophoneMonitor? _studioMicrophone;
     private bool _studioMicrophoneBusy;
     private long _studioMicrophoneGeneration;
@@ -113,11 +113,11 @@ public partial class MainWindow
     // IPTV
     private bool _iptvClosing;
     private IptvChannel? _iptvCurrentChannel;
-    private bool _iptvDialog;
+    private bool _iptvFileDialogVisible;
     private bool _iptvDisplayActive;
     private bool _iptvRestored;
     private IptvPlaybackSession? _iptvSession;
-    private bool _iptvSetup;
+    private bool _iptvSetupVisible;
     private IptvPlaybackWindow? _iptvWindow;
 
     // Radio
@@ -131,7 +131,7 @@ public partial class MainWindow
     // Podcasts
     private bool _podcastActive;
     private bool _podcastClosing;
-    private bool _podcastDialog;
+    private bool _podcastDialogVisible;
     private PodcastEpisode? _podcastEpisode;
     private int _podcastRequest;
     private bool _podcastRestored;

@@ -57,7 +57,7 @@ public partial class MainWindow
         };
         IptvHost.SetupVisibilityChanged += visible =>
         {
-            _iptvSetup = visible;
+            _iptvSetupVisible = visible;
             PositionIptvPreview();
         };
         // If the credential cannot be protected or written, the current login
@@ -86,7 +86,7 @@ public partial class MainWindow
         IptvHost.RememberFavourites += value => SaveIptvSetting("iptv-favourites", value);
         IptvHost.FileDialogVisible += visible =>
         {
-            _iptvDialog = visible;
+            _iptvFileDialogVisible = visible;
             PositionIptvPreview();
         };
         LocationChanged += (_, _) => PositionIptvPreview();
@@ -226,7 +226,7 @@ public partial class MainWindow
     private void PositionIptvPreview()
     {
         if (_iptvWindow is null || _iptvClosing) return;
-        if (_currentMode != HostMode.Iptv || _iptvDialog || _iptvSetup || !_iptvDisplayActive)
+        if (_currentMode != HostMode.Iptv || _iptvFileDialogVisible || _iptvSetupVisible || !_iptvDisplayActive)
         {
             _iptvWindow.Hide();
             return;
@@ -305,9 +305,9 @@ public partial class MainWindow
     private void ApplyJukeboxModernFinish()
     {
         if (JukeboxHeaderIptvModeButton is null || JukeboxSkinSelector?.SelectedItem is not JukeboxSkinOption selected) return;
-        bool carriedSkin = selected.DecorationKind == "chrome";
+        bool isChromeSkin = selected.DecorationKind == "chrome";
         var width = JukeboxHeaderLayoutGrid.ActualWidth;
-        if (!carriedSkin) width -= JukeboxHeaderBrandColumn.Width.Value + JukeboxHeaderSkinColumn.Width.Value;
+        if (!isChromeSkin) width -= JukeboxHeaderBrandColumn.Width.Value + JukeboxHeaderSkinColumn.Width.Value;
         if (width <= 0) return;
         // Five selectors share the remaining width. Bound their size so the
         // tubes neither crowd in on a narrow window nor sit in a huge gap.
@@ -365,7 +365,7 @@ public partial class MainWindow
         JukeboxHeaderSelectedModeText.FontWeight = FontWeights.SemiBold;
         JukeboxHeaderSelectedModeText.Foreground = Brushes.WhiteSmoke;
         JukeboxHeaderSelectedModeHighlight.Visibility = Visibility.Collapsed;
-        if (carriedSkin)
+        if (isChromeSkin)
         {
             Grid.SetRow(JukeboxBrandPanel, 1);
             Grid.SetRowSpan(JukeboxBrandPanel, 1);

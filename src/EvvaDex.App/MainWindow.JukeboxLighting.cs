@@ -164,14 +164,14 @@ public partial class MainWindow
 
     private void ApplyJukeboxLightingFrame(JukeboxLightingFrame frame)
     {
-        var selectedSkin = (JukeboxSkinSelector?.SelectedItem as JukeboxSkinOption)?.DecorationKind;
+        var decorationKind = (JukeboxSkinSelector?.SelectedItem as JukeboxSkinOption)?.DecorationKind;
         var classicActive = _currentMode == HostMode.Jukebox
-            && string.Equals(selectedSkin, "chrome", StringComparison.Ordinal)
+            && string.Equals(decorationKind, "chrome", StringComparison.Ordinal)
             && _jukeboxClassicLightingEnabled;
         var neonActive = _currentMode == HostMode.Jukebox
-            && string.Equals(selectedSkin, "neon", StringComparison.Ordinal);
+            && string.Equals(decorationKind, "neon", StringComparison.Ordinal);
         var walnutActive = _currentMode == HostMode.Jukebox
-            && string.Equals(selectedSkin, "walnut", StringComparison.Ordinal)
+            && string.Equals(decorationKind, "walnut", StringComparison.Ordinal)
             && _jukeboxWalnutLightingEnabled;
         ApplyClassicJukeboxLightingFrame(classicActive ? frame : default);
         ApplyNeonJukeboxLightingFrame(neonActive && _jukeboxNeonLightingEnabled ? frame : default);

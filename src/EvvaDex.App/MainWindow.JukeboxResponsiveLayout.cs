@@ -59,10 +59,8 @@ namespace EvvaDex.App
             double contentWidth = width - JukeboxContentGrid.Margin.Left - JukeboxContentGrid.Margin.Right;
             double contentHeight = height - headerHeight - JukeboxContentGrid.Margin.Top - JukeboxContentGrid.Margin.Bottom;
             NeonColumnLayout columns = NeonResponsiveLayoutCalculator.Calculate(contentWidth, contentHeight);
-            double sideWidth = columns.BrowseWidth;
-            double queueWidth = columns.QueueWidth;
-            JukeboxBrowseColumn.Width = new GridLength(sideWidth);
-            JukeboxQueueColumn.Width = new GridLength(queueWidth);
+            JukeboxBrowseColumn.Width = new GridLength(columns.BrowseWidth);
+            JukeboxQueueColumn.Width = new GridLength(columns.QueueWidth);
             JukeboxBrowsePanel.Padding = new Thickness(Math.Clamp(12 * scale, 10, 15));
             JukeboxQueuePanel.Padding = new Thickness(Math.Clamp(12 * scale, 10, 15));
             JukeboxQueueHeadingText.FontSize = 17d * controlScale;
@@ -249,14 +247,13 @@ namespace EvvaDex.App
                 0.9,
                 1.3);
 
-            double headerMinimumHeight = Math.Max(248d, 310d * widthRatio);
+            double headerSideInset = Math.Max(248d, 310d * widthRatio);
             double headerBaselineHeight = Math.Max(166d, 214d * heightRatio);
             double playerArtworkFooterHeight = Math.Clamp(150d * heightRatio, 125d, 190d);
             double footerMinimumHeight = Math.Max(8d, 10d * heightRatio);
 
             double headerHeight = headerBaselineHeight + playerArtworkFooterHeight + footerMinimumHeight;
 
-            double headerSideInset = headerMinimumHeight;
             double headerContentScale = Math.Min(scale, 1.20d);
             JukeboxHeaderRow.Height =
                 new GridLength(headerHeight);

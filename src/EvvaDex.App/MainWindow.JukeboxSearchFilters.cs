@@ -7,9 +7,8 @@ using System.Windows.Automation;
 using EvvaDex.Core;
 using MediaColor = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
-using MediaPoint = System.Windows.Point;
-using MediaButton = System.Windows.Controls.Button;
-using MediaUniformGrid = System.Windows.Controls.Primitives.UniformGrid;
+using Button = System.Windows.Controls.Button;
+using UniformGrid = System.Windows.Controls.Primitives.UniformGrid;
 
 namespace EvvaDex.App;
 
@@ -19,8 +18,8 @@ public partial class MainWindow : Window
     {
         LinearGradientBrush result = new()
         {
-            StartPoint = new MediaPoint(0, 0),
-            EndPoint = horizontal ? new MediaPoint(1, 0) : new MediaPoint(0, 1)
+            StartPoint = new Point(0, 0),
+            EndPoint = horizontal ? new Point(1, 0) : new Point(0, 1)
         };
 
         for (int i = 0; i < colours.Length; i++)
@@ -99,7 +98,7 @@ public partial class MainWindow : Window
 
     private void JukeboxNeonQuickFilterButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MediaButton { Tag: string filter })
+        if (sender is not Button { Tag: string filter })
         {
             return;
         }
@@ -125,12 +124,12 @@ public partial class MainWindow : Window
         UpdateNeonKeypadAppearance();
         StatusText.Text = filter == "all"
             ? "Showing every genre in your music catalogue."
-            : $"Neon quick filter: {((System.Windows.Controls.ContentControl)(object)sender).Content}.";
+            : $"Neon quick filter: {((System.Windows.Controls.ContentControl)sender).Content}.";
     }
 
     private void JukeboxNeonKeypadButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MediaButton { Tag: string action })
+        if (sender is not Button { Tag: string action })
         {
             return;
         }
@@ -144,7 +143,7 @@ public partial class MainWindow : Window
             _jukeboxGenreFilter = AllGenreFilter;
             _jukeboxLetterFilter = $"{letter}-{letter}";
             _jukeboxPageIndex = 0;
-            ClearNeonSearchText();
+            ClearJukeboxSearchBoxes();
             SetJukeboxIndexMode(JukeboxIndexMode.Alphabetical, true);
             UpdateJukeboxLetterButtonAppearance();
             UpdateNeonQuickFilterAppearance();
@@ -158,7 +157,7 @@ public partial class MainWindow : Window
             _jukeboxLetterFilter = "ALL";
             _jukeboxGenreFilter = AllGenreFilter;
             // Reset also clears the shared search boxes.
-            ClearNeonSearchText();
+            ClearJukeboxSearchBoxes();
             _jukeboxPageIndex = 0;
             SetJukeboxIndexMode(JukeboxIndexMode.Alphabetical, true);
             UpdateNeonQuickFilterAppearance();
@@ -167,7 +166,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ClearNeonSearchText()
+    private void ClearJukeboxSearchBoxes()
     {
         _updatingJukeboxSearch = true;
         try
@@ -189,7 +188,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        foreach (MediaButton button in new[]
+        foreach (Button button in new[]
         {
             JukeboxNeonRockButton,
             JukeboxNeonPopButton,
@@ -224,9 +223,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        foreach (MediaUniformGrid row in JukeboxNeonKeypadPanel.Children.OfType<MediaUniformGrid>())
+        foreach (UniformGrid row in JukeboxNeonKeypadPanel.Children.OfType<UniformGrid>())
         {
-            foreach (MediaButton button in row.Children.OfType<MediaButton>())
+            foreach (Button button in row.Children.OfType<Button>())
             {
                 string? keyTag = button.Tag as string;
                 bool selected = false;
@@ -345,7 +344,7 @@ public partial class MainWindow : Window
         UpdateJukeboxPlaylistWorkflowAppearance();
     }
 
-    private static void SetJukeboxIndexButtonAppearance(MediaButton button, bool selected)
+    private static void SetJukeboxIndexButtonAppearance(Button button, bool selected)
     {
         AutomationProperties.SetItemStatus(button, selected ? "Selected" : string.Empty);
         button.SetResourceReference(
@@ -361,7 +360,7 @@ public partial class MainWindow : Window
 
     private void JukeboxLetterFilter_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MediaButton { Tag: string filter })
+        if (sender is not Button { Tag: string filter })
         {
             return;
         }
@@ -390,7 +389,7 @@ public partial class MainWindow : Window
 
     private void JukeboxGenreFilter_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MediaButton { Tag: string filter })
+        if (sender is not Button { Tag: string filter })
         {
             return;
         }
@@ -419,7 +418,7 @@ public partial class MainWindow : Window
 
     private void JukeboxPlaylistFilter_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not MediaButton { Tag: string playlistName })
+        if (sender is not Button { Tag: string playlistName })
         {
             return;
         }
@@ -452,7 +451,7 @@ public partial class MainWindow : Window
 
         foreach (string playlistName in PlaylistNames)
         {
-            MediaButton button = new()
+            Button button = new()
             {
                 Content = playlistName.ToUpperInvariant(),
                 Tag = playlistName,
@@ -478,7 +477,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        foreach (MediaButton button in JukeboxLetterFilters.Children.OfType<MediaButton>())
+        foreach (Button button in JukeboxLetterFilters.Children.OfType<Button>())
         {
             ApplyJukeboxSelectorButtonStyle(button);
             bool selected = string.Equals(button.Tag as string, _jukeboxLetterFilter, StringComparison.Ordinal);
@@ -495,7 +494,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        foreach (MediaButton button in JukeboxGenreFilters.Children.OfType<MediaButton>())
+        foreach (Button button in JukeboxGenreFilters.Children.OfType<Button>())
         {
             ApplyJukeboxSelectorButtonStyle(button);
             bool selected = string.Equals(button.Tag as string, _jukeboxGenreFilter, StringComparison.CurrentCultureIgnoreCase);
@@ -512,7 +511,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        foreach (MediaButton button in JukeboxPlaylistFilters.Children.OfType<MediaButton>())
+        foreach (Button button in JukeboxPlaylistFilters.Children.OfType<Button>())
         {
             ApplyJukeboxSelectorButtonStyle(button);
             bool selected = string.Equals(
@@ -585,7 +584,7 @@ public partial class MainWindow : Window
             : "Automatically saved";
     }
 
-    private void ApplyJukeboxSelectorButtonStyle(MediaButton button)
+    private void ApplyJukeboxSelectorButtonStyle(Button button)
     {
         string? decoration = (JukeboxSkinSelector?.SelectedItem as JukeboxSkinOption)?.DecorationKind;
         bool isChrome = decoration == "chrome";

@@ -180,34 +180,34 @@ public partial class MainWindow : Window
 
     private void ApplyJukeboxSurfacePalette(JukeboxSkinOption skin)
     {
-        var selector = skin.DecorationKind switch
+        var selectorAndQueueColours = skin.DecorationKind switch
         {
             "chrome" => new[] { "#E8D5AC", "#2A160E", "#F4E5BF", "#2A160E", "#E7D0A5", "#24140B", "#72533A" },
             "neon" => new[] { "#080C16", "#F4F7FF", "#FF2EAD", "#020309", "#060A14", "#F4F7FF", "#8F9BB0" },
             "walnut" => new[] { "#18130E", "#EAD6AB", "#173331", "#FFF0C6", "#E5CCA0", "#24160D", "#735737" },
             _ => new[] { skin.RaisedColor, skin.TextColor, skin.AccentColor, skin.AccentTextColor, skin.PanelColor, skin.TextColor, skin.MutedColor }
         };
-        SetJukeboxBrush("JukeboxSelectorBrush", selector[0]);
-        SetJukeboxBrush("JukeboxSelectorTextBrush", selector[1]);
-        SetJukeboxBrush("JukeboxSelectorSelectedBrush", selector[2]);
-        SetJukeboxBrush("JukeboxSelectorSelectedTextBrush", selector[3]);
+        SetJukeboxBrush("JukeboxSelectorBrush", selectorAndQueueColours[0]);
+        SetJukeboxBrush("JukeboxSelectorTextBrush", selectorAndQueueColours[1]);
+        SetJukeboxBrush("JukeboxSelectorSelectedBrush", selectorAndQueueColours[2]);
+        SetJukeboxBrush("JukeboxSelectorSelectedTextBrush", selectorAndQueueColours[3]);
         SetJukeboxBrush("JukeboxBrowseSurfaceBrush", skin.DecorationKind == "chrome" ? "#E7D0A5" : skin.PanelColor);
         SetJukeboxBrush("JukeboxBrowseTextBrush", skin.DecorationKind == "chrome" ? "#24140B" : skin.TextColor);
         SetJukeboxBrush("JukeboxBrowseMutedBrush", skin.DecorationKind == "chrome" ? "#72533A" : skin.MutedColor);
-        SetJukeboxBrush("JukeboxQueueSurfaceBrush", selector[4]);
-        SetJukeboxBrush("JukeboxQueueTextBrush", selector[5]);
-        SetJukeboxBrush("JukeboxQueueMutedBrush", selector[6]);
+        SetJukeboxBrush("JukeboxQueueSurfaceBrush", selectorAndQueueColours[4]);
+        SetJukeboxBrush("JukeboxQueueTextBrush", selectorAndQueueColours[5]);
+        SetJukeboxBrush("JukeboxQueueMutedBrush", selectorAndQueueColours[6]);
         SetJukeboxBrush("JukeboxQueueSelectionBackgroundBrush", skin.AccentColor);
-        var index = skin.DecorationKind switch
+        var indexColours = skin.DecorationKind switch
         {
             "chrome" => new[] { "#0A5350", "#F1D88E", "#E8D5AC", "#2A160E" },
             "neon" => new[] { "#FF2EAD", "#020309", "#0D1320", "#F4F7FF" },
             "walnut" => new[] { "#173331", "#FFF0C6", "#15110D", "#EAD6AB" },
             _ => new[] { skin.AccentColor, skin.AccentTextColor, skin.RaisedColor, skin.TextColor }
         };
-        SetJukeboxBrush("JukeboxIndexSelectedBrush", index[0]);
-        SetJukeboxBrush("JukeboxIndexSelectedTextBrush", index[1]);
-        SetJukeboxBrush("JukeboxIndexIdleBrush", index[2]);
-        SetJukeboxBrush("JukeboxIndexIdleTextBrush", index[3]);
+        SetJukeboxBrush("JukeboxIndexSelectedBrush", indexColours[0]);
+        SetJukeboxBrush("JukeboxIndexSelectedTextBrush", indexColours[1]);
+        SetJukeboxBrush("JukeboxIndexIdleBrush", indexColours[2]);
+        SetJukeboxBrush("JukeboxIndexIdleTextBrush", indexColours[3]);
     }
 }

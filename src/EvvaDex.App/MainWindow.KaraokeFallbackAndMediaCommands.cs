@@ -7,7 +7,7 @@ namespace EvvaDex.App;
 
 public partial class MainWindow : Window
 {
-    async Task SwitchKaraokeMediaToPitchAudio(KaraokePitchAudioOutput source, string message)
+    async Task ContinueKaraokeWithoutKeyAsync(KaraokePitchAudioOutput source, string message)
     {
         if (source != _karaokePitchAudioOutput || _libVlc is null || _mediaPlayer is null
             || _currentItem?.Kind != MediaKind.Karaoke)
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
             _stageWindow?.SetPlaybackRate(CurrentPlaybackRate);
             if (_stageWindow is not null)
             {
-                await StartPlaybackFromBeginningAsync(item, nextPlayer.Time);
+                await SetStagePlaybackAndSynchronizeAsync(item, nextPlayer.Time);
                 if (!IsCurrentPlaybackOperation(nextPlayer, item, generation))
                 {
                     return;
@@ -237,16 +237,16 @@ public partial class MainWindow : Window
         UpdateMediaPlayerPlayback();
     }
 
-    async void PlayPodcastAsync(PodcastEpisode episode, bool restart)
+    async void PlayPodcast(PodcastEpisode episode, bool restart)
     {
         if (_currentMode != HostMode.Podcasts || _libVlc is null || _podcastClosing) return;
         _podcastRequest++;
-        var id = _podcastRequest;
+        var request = _podcastRequest;
         CapturePodcastProgress(true);
         try {
             if (_radioSession is not null) await _radioSession.StopAsync();
             if (_iptvSession is not null) await _iptvSession.StopAsync();
-            if (id != _podcastRequest || _currentMode != HostMode.Podcasts ||
+            if (request != _podcastRequest || _currentMode != HostMode.Podcasts ||
                 _podcastClosing) return;
             if (_podcastSession is null) {
                 _podcastSession = new IptvPlaybackSession(_libVlc);
@@ -282,10 +282,10 @@ public partial class MainWindow : Window
             await _podcastSession.PlayAsync(new IptvChannel(episode.Title, uri, "Podcasts",
                 episode.Artwork, episode.Id) { IsLive = false },
                 PodcastsHost.Volume, device, bufferSeconds: 10);
-            if (id == _podcastRequest && !_podcastClosing && _currentMode == HostMode.Podcasts)
+            if (request == _podcastRequest && !_podcastClosing && _currentMode == HostMode.Podcasts)
                 _podcastTimer.Start();
         } catch (Exception exception) when (exception is not OutOfMemoryException) {
-            if (id == _podcastRequest && !_podcastClosing) {
+            if (request == _podcastRequest && !_podcastClosing) {
                 PodcastsHost.SetPlaybackState(
                     "Episode unavailable. Your listening position is saved. Retry when ready.");
                 _podcastActive = false; _podcastWindow?.Hide();

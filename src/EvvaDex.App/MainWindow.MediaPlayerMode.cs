@@ -179,7 +179,7 @@ public partial class MainWindow : Window
     {
         var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         if (handle != IntPtr.Zero)
-            SetMediaWindowPos(handle, IntPtr.Zero, bounds.Left, bounds.Top,
+            SetWindowPos(handle, IntPtr.Zero, bounds.Left, bounds.Top,
                 bounds.Width, bounds.Height, 0x0020 | 0x0010 | 0x0004);
     }
 

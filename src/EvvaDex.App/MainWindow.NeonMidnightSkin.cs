@@ -17,7 +17,7 @@ namespace EvvaDex.App;
 
 public partial class MainWindow : Window
 {
-    #region Neon Midnight A/B Preview
+    #region Neon Midnight skin
     private void ApplyNeonMidnightPresentation()
     {
         var chrome = (Brush)JukeboxModeView.FindResource("NeonChromeBrush");

@@ -281,7 +281,7 @@ public partial class MainWindow
         {
             if (ReferenceEquals(source, _karaokePitchAudioOutput))
             {
-                await SwitchKaraokeMediaToPitchAudio(source, message);
+                await ContinueKaraokeWithoutKeyAsync(source, message);
             }
         });
     }

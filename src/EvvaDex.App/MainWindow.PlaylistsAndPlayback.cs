@@ -16,7 +16,6 @@ using EvvaDex.Core.Playback;
 using EvvaDex.Core.Queue;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
-using MediaQueueItem = EvvaDex.Core.Queue.QueueEntry;
 
 namespace EvvaDex.App;
 
@@ -184,7 +183,7 @@ public partial class MainWindow : Window
         }
 
         string playlistName = _selectedJukeboxPlaylistName;
-        IReadOnlyList<MediaQueueItem> playlistEntries = _store.LoadPlaylist(playlistName);
+        IReadOnlyList<QueueEntry> playlistEntries = _store.LoadPlaylist(playlistName);
         bool playbackIsInterrupted = _queue.Items.Count > 0 || _playbackIsActive || _playbackIsPaused;
         if (playbackIsInterrupted)
         {
@@ -219,7 +218,7 @@ public partial class MainWindow : Window
         }
 
         string editedPlaylistName = _editingJukeboxPlaylistName!;
-        IReadOnlyList<MediaQueueItem> restoredQueue = _queueBeforeJukeboxPlaylistEdit ?? Array.Empty<MediaQueueItem>();
+        IReadOnlyList<QueueEntry> restoredQueue = _queueBeforeJukeboxPlaylistEdit ?? Array.Empty<QueueEntry>();
         JukeboxPlaylistNameEditor.Visibility = Visibility.Collapsed;
         _editingJukeboxPlaylistName = null;
         _queueBeforeJukeboxPlaylistEdit = null;
@@ -240,12 +239,12 @@ public partial class MainWindow : Window
         }
 
         string playlistName = _selectedJukeboxPlaylistName;
-        IReadOnlyList<MediaQueueItem> playlistEntries = _store.LoadPlaylist(playlistName);
+        IReadOnlyList<QueueEntry> playlistEntries = _store.LoadPlaylist(playlistName);
         var availableEntries = playlistEntries
             .Where(entry => entry.Media.IsAvailable && File.Exists(entry.Media.FilePath))
             .ToArray();
         int unavailableCount = playlistEntries.Count - availableEntries.Length;
-        IReadOnlyList<MediaQueueItem> added = _queue.AppendCopies(availableEntries);
+        IReadOnlyList<QueueEntry> added = _queue.AppendCopies(availableEntries);
         if (added.Count == 0)
         {
             StatusText.Text = playlistEntries.Count == 0
@@ -390,7 +389,7 @@ public partial class MainWindow : Window
             _automaticAdvancePending = false;
             _playbackGeneration++;
             _suppressAutomaticAdvance = true;
-            _karaokePlaybackSettings = new KaraokePlaybackSettings(0, 100);
+            _karaokePlaybackSettings = new KaraokePlaybackSettings();
             EnsureMainMediaPlayerFor(item);
             _karaokePitchAudioOutput?.SetPitchSemitones(_karaokePlaybackSettings.KeySemitones);
             if (_mediaPlayer is null)
@@ -425,7 +424,7 @@ public partial class MainWindow : Window
             UpdateStagePresentation();
             if (_stageWindow is not null)
             {
-                _ = StartPlaybackFromBeginningAsync(item, position: 0);
+                _ = SetStagePlaybackAndSynchronizeAsync(item, position: 0);
             }
             StatusText.Text = item.Kind == MediaKind.Karaoke && !string.IsNullOrWhiteSpace(_karaokePitchUnavailableReason)
                 ? $"Playing karaoke pair. Tempo is ready, but Key is unavailable: {_karaokePitchUnavailableReason}"
@@ -647,11 +646,11 @@ public partial class MainWindow : Window
 
         bool karaokeStarted = _currentItem?.Kind == MediaKind.Karaoke && _mediaPlayer is not null;
         bool keyAvailable = karaokeStarted && _karaokePitchAudioOutput is not null;
-        KaraokeKeyDownButton.IsEnabled = keyAvailable && _karaokePlaybackSettings.KeySemitones > -6;
-        KaraokeKeyUpButton.IsEnabled = keyAvailable && _karaokePlaybackSettings.KeySemitones < 6;
-        KaraokeTempoDownButton.IsEnabled = karaokeStarted && _karaokePlaybackSettings.TempoPercent > 80;
-        KaraokeTempoUpButton.IsEnabled = karaokeStarted && _karaokePlaybackSettings.TempoPercent < 120;
-        KaraokeResetSoundButton.IsEnabled = karaokeStarted && _karaokePlaybackSettings != new KaraokePlaybackSettings(0, 100);
+        KaraokeKeyDownButton.IsEnabled = keyAvailable && _karaokePlaybackSettings.KeySemitones > KaraokePlaybackSettings.MinimumKeySemitones;
+        KaraokeKeyUpButton.IsEnabled = keyAvailable && _karaokePlaybackSettings.KeySemitones < KaraokePlaybackSettings.MaximumKeySemitones;
+        KaraokeTempoDownButton.IsEnabled = karaokeStarted && _karaokePlaybackSettings.TempoPercent > KaraokePlaybackSettings.MinimumTempoPercent;
+        KaraokeTempoUpButton.IsEnabled = karaokeStarted && _karaokePlaybackSettings.TempoPercent < KaraokePlaybackSettings.MaximumTempoPercent;
+        KaraokeResetSoundButton.IsEnabled = karaokeStarted && _karaokePlaybackSettings != new KaraokePlaybackSettings();
 
         KaraokeSoundControlHint.Text = !karaokeStarted
             ? "Start a karaoke song to use Key and Tempo"

@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         // episode hidden behind search). Ask MainWindow about playback identity
         // directly so inactive rows never appear to be the active stream.
         PodcastsHost.IsActiveEpisode = id => _podcastActive && _podcastEpisode?.Id == id;
-        PodcastsHost.PlayRequested += (episode, restart) => PlayPodcastAsync(episode, restart);
+        PodcastsHost.PlayRequested += (episode, restart) => PlayPodcast(episode, restart);
         PodcastsHost.StopRequested += async () => await StopPodcastAsync();
         PodcastsHost.PauseRequested += async () =>
         {
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
 
         PodcastsHost.DialogVisible += visible =>
         {
-            _podcastDialog = visible;
+            _podcastDialogVisible = visible;
             PositionPodcastPreview();
         };
         LocationChanged += (_, _) => PositionPodcastPreview();
@@ -278,8 +278,7 @@ public partial class MainWindow : Window
             return;
         // An error can still carry Time/Length; do not promote that partial read
         // into the saved position.
-        var state = session.Player.State;
-        if (state is not (VLCState.Playing or VLCState.Paused))
+        if (session.Player.State is not (VLCState.Playing or VLCState.Paused))
             return;
         PodcastsHost.Library.Record(_podcastEpisode.Id, Math.Max(0, session.Player.Time / 1000.0), Math.Max(0, session.Player.Length / 1000.0), finished: false);
         if (save)
@@ -330,7 +329,7 @@ public partial class MainWindow : Window
     {
         if (_podcastWindow is null || _podcastClosing)
             return;
-        if (_currentMode != HostMode.Podcasts || !PodcastVideoActive || _podcastDialog)
+        if (_currentMode != HostMode.Podcasts || !PodcastVideoActive || _podcastDialogVisible)
         {
             _podcastWindow.Hide();
             return;
@@ -378,7 +377,7 @@ public partial class MainWindow : Window
             return;
         try
         {
-            if (QuickSetupState.ShouldOffer(_store.GetSetting("quick-setup-v1"), _store.LoadLibraryFolders().Count, _allMedia.Count, _queue.Items.Count))
+            if (QuickSetupState.ShouldOffer(_store.GetSetting(QuickSetupState.SettingKey), _store.LoadLibraryFolders().Count, _allMedia.Count, _queue.Items.Count))
                 OpenQuickSetup();
         }
         catch
@@ -552,7 +551,7 @@ public partial class MainWindow : Window
                         RadioHost.SetPlaybackState(state);
                 });
             }
-            var device = ((Selector)AudioDeviceSelector).SelectedItem as AudioDeviceOption;
+            var device = AudioDeviceSelector.SelectedItem as AudioDeviceOption;
             await _radioSession.PlayAsync(new IptvChannel(station.Name, station.Stream, "Radio", station.Logo, station.Id), RadioHost.Volume, device?.DeviceIdentifier, bufferSeconds: 10);
             if (request == _radioRequest && _currentMode == HostMode.Radio && !_radioClosing)
                 _radioMetadataTimer.Start();

@@ -16,14 +16,14 @@ namespace EvvaDex.App;
 
 public partial class MainWindow
 {
-    private void OnPodcastPlaybackState(int generation,string state)=>Dispatcher.InvokeAsync(()=>{if(_podcastClosing||_podcastSession is null||generation!=_podcastSession.Generation)return;_podcastState=state;PodcastsHost!.SetPlaybackState(state);_podcastWindow?.SetPlaybackStatus(state);if(state=="Playing")RefreshPodcastPlayback();if(state.StartsWith("Stopped")||state.StartsWith("Stream unavailable")){PodcastsHost!.Save();if(state.Contains("stream ended")&&_podcastEpisode is{} ep){var p=PodcastsHost.Library.State(ep.Id);p.Played=true;p.Seconds=p.Duration>0?p.Duration:p.Seconds;PodcastsHost.Save();}_podcastActive=false;_podcastTimer.Stop();_podcastWindow?.ResetToPreview();_podcastWindow?.Hide();}});
+    private void OnPodcastPlaybackState(int generation,string state)=>Dispatcher.InvokeAsync(()=>{if(_podcastClosing||_podcastSession is null||generation!=_podcastSession.Generation)return;_podcastState=state;PodcastsHost!.SetPlaybackState(state);_podcastWindow?.SetPlaybackStatus(state);if(state=="Playing")RefreshPodcastPlayback();if(state.StartsWith("Stopped")||state.StartsWith("Stream unavailable")){PodcastsHost!.Save();if(state.Contains("stream ended")&&_podcastEpisode is{} episode){var progress=PodcastsHost.Library.State(episode.Id);progress.Played=true;progress.Seconds=progress.Duration>0?progress.Duration:progress.Seconds;PodcastsHost.Save();}_podcastActive=false;_podcastTimer.Stop();_podcastWindow?.ResetToPreview();_podcastWindow?.Hide();}});
 
-    private void PodcastWindowPlay(){if(_podcastEpisode is{} episode)PlayPodcastAsync(episode,false);} 
+    private void PodcastWindowPlay(){if(_podcastEpisode is{} episode)PlayPodcast(episode,false);} 
     private async void PodcastWindowStop(){await StopPodcastAsync();} private async void PodcastWindowPreviewStop(){await StopPodcastAsync();} 
     private async void PodcastWindowPauseToggle(){CapturePodcastProgress(true);if(_podcastSession is not null)await _podcastSession.TogglePauseAsync();} 
-    private void PodcastWindowVolumeChanged(int volume){var s=_podcastSession;if(s is not null&&!s.IsBusy){s.Player.Volume=volume;PodcastsHost!.SetVolume(volume);}} 
-    private void PodcastWindowAudioTrackChanged(int id){var s=_podcastSession;if(s is not null&&!s.IsBusy)s.Player.SetAudioTrack(id);} 
-    private void PodcastWindowSubtitleChanged(int id){var s=_podcastSession;if(s is not null&&!s.IsBusy)s.Player.SetSpu(id);}
+    private void PodcastWindowVolumeChanged(int volume){var session=_podcastSession;if(session is not null&&!session.IsBusy){session.Player.Volume=volume;PodcastsHost!.SetVolume(volume);}} 
+    private void PodcastWindowAudioTrackChanged(int id){var session=_podcastSession;if(session is not null&&!session.IsBusy)session.Player.SetAudioTrack(id);} 
+    private void PodcastWindowSubtitleChanged(int id){var session=_podcastSession;if(session is not null&&!session.IsBusy)session.Player.SetSpu(id);}
 
     private sealed record MediaFullscreenRestore(
         WindowStyle Style,
@@ -198,7 +198,7 @@ public partial class MainWindow
         {
             if (!_host._quickSetupShuttingDown)
             {
-                _host._store.SetSetting("quick-setup-v1", outcome);
+                _host._store.SetSetting(QuickSetupState.SettingKey, outcome);
             }
         }
     }

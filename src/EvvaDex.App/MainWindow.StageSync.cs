@@ -11,7 +11,6 @@ using ProgressBar = System.Windows.Controls.ProgressBar;
 using RenderTargetBitmap = System.Windows.Media.Imaging.RenderTargetBitmap;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Slider = System.Windows.Controls.Slider;
-using Timer = System.Windows.Threading.DispatcherTimer;
 using Color = System.Windows.Media.Color;
 using GradientStop = System.Windows.Media.GradientStop;
 using IDataObject = System.Windows.IDataObject;
@@ -26,7 +25,7 @@ namespace EvvaDex.App;
 
 public partial class MainWindow
 {
-    private async Task StartPlaybackFromBeginningAsync(MediaItem item, long position)
+    private async Task SetStagePlaybackAndSynchronizeAsync(MediaItem item, long position)
     {
         var stage = _stageWindow;
         var expected = _mediaPlayer;
@@ -38,10 +37,8 @@ public partial class MainWindow
 
         try
         {
-            var requestedRate = CurrentPlaybackRate;
-            var requestedSubtitleDelay = CurrentSubtitleDelay;
-            stage.SetPlaybackRate(requestedRate);
-            stage.SetSubtitleDelay(requestedSubtitleDelay);
+            stage.SetPlaybackRate(CurrentPlaybackRate);
+            stage.SetSubtitleDelay(CurrentSubtitleDelay);
             var loaded = await stage.SetPlaybackAsync(item, position);
 
             if (!IsCurrentPlaybackOperation(expected, item, generation) ||
@@ -50,10 +47,8 @@ public partial class MainWindow
                 return;
             }
 
-            var rate = CurrentPlaybackRate;
-            var subtitleDelay = CurrentSubtitleDelay;
-            var rateSet = stage.SetPlaybackRate(rate);
-            stage.SetSubtitleDelay(subtitleDelay);
+            var rateSet = stage.SetPlaybackRate(CurrentPlaybackRate);
+            stage.SetSubtitleDelay(CurrentSubtitleDelay);
             stage.Seek(expected.Time);
             if (_playbackIsActive)
             {

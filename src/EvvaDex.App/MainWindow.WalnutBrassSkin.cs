@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         JukeboxHeaderSelectedModeGasket.Background = new SolidColorBrush(ParseSkinColor("#6B3A11"));
         JukeboxHeaderSelectedModeGasket.CornerRadius = new CornerRadius(11);
         JukeboxHeaderSelectedModeGasket.Padding = new Thickness(2);
-        JukeboxHeaderSelectedModeButton.Background = (Brush)CreateSkinGradient(false, "#FFF0B4", "#F6C76A", "#FFF0B4");
+        JukeboxHeaderSelectedModeButton.Background = CreateSkinGradient(false, "#FFF0B4", "#F6C76A", "#FFF0B4");
         JukeboxHeaderSelectedModeButton.BorderBrush = new SolidColorBrush(ParseSkinColor("#FFF0B4"));
         JukeboxHeaderSelectedModeButton.BorderThickness = new Thickness(1);
         JukeboxHeaderSelectedModeButton.CornerRadius = new CornerRadius(9);

@@ -245,7 +245,7 @@ public partial class MainWindow : Window
         window.SetMicrophoneState(running, _studioMicrophoneStatus, !controlsEnabled);
     }
 
-    private void StudioMetersTick(object? sender, EventArgs e)
+    private void StudioMeterTimer_Tick(object? sender, EventArgs e)
     {
         var output = _studioMicrophone?.OutputPeak ?? 0;
         _soundStudioWindow?.UpdateMeters(_studioMicrophone?.InputPeak ?? 0, output);
@@ -258,17 +258,17 @@ public partial class MainWindow : Window
             && (_soundStudioWindow is not null || _studioMicrophoneBusy || _studioMicrophone?.IsRunning == true);
         if (!shouldRun)
         {
-            _studioMeters?.Stop();
+            _studioMeterTimer?.Stop();
             // The host meter is reset to zero while no metering is running.
             if (_karaokeHostReady) KaraokeHost.UpdateMicrophoneMeter(0);
             return;
         }
-        if (_studioMeters is null)
+        if (_studioMeterTimer is null)
         {
-            _studioMeters = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(60) };
-            _studioMeters.Tick += StudioMetersTick;
+            _studioMeterTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(60) };
+            _studioMeterTimer.Tick += StudioMeterTimer_Tick;
         }
-        _studioMeters.Start();
+        _studioMeterTimer.Start();
     }
 
     private void KaraokeHostMicrophoneVolumeRequested(double volume)
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
     {
         _studioShuttingDown = true;
         _studioMicrophoneGeneration++;
-        _studioMeters?.Stop();
+        _studioMeterTimer?.Stop();
         SaveSoundStudioSettings();
         var window = _soundStudioWindow;
         _soundStudioWindow = null;
@@ -362,11 +362,11 @@ public partial class MainWindow : Window
     private readonly IEvvaDexStore _store = new SqliteEvvaDexStore(AppDataPaths.DatabaseFile);
     private readonly JukeboxBeatChaseEngine _jukeboxLightShowEngine = new();
 
-    private KaraokePlaybackSettings _karaokePlaybackSettings = new(0, 100);
+    private KaraokePlaybackSettings _karaokePlaybackSettings = new();
     private string _mediaPlayerLibraryKindTag = "All";
 
     private string _jukeboxLetterFilter = "ALL";
-    private string _jukeboxGenreFilter = "__ALL_GENRES__";
+    private string _jukeboxGenreFilter = AllGenreFilter;
 
     public ObservableCollection<MediaItem> VisibleMedia { get; } = [];
     public ObservableCollection<JukeboxTrackCard> JukeboxMedia { get; } = [];

@@ -47,7 +47,6 @@ public sealed record KaraokePlaybackSettings
 
     private static int AddAndClamp(int value, int delta, int minimum, int maximum)
     {
-        var result = (long)value + delta;
-        return (int)Math.Clamp(result, minimum, maximum);
+        return (int)Math.Clamp((long)value + delta, minimum, maximum);
     }
 }
