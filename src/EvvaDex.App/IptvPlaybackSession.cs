@@ -32,5 +32,5 @@ internal sealed class IptvPlaybackSession:IDisposable {
  public async Task SetVolumeAsync(int volume){await _gate.WaitAsync().ConfigureAwait(false);try{if(!_disposed)Player.Volume=Math.Clamp(volume,0,100);}finally{_gate.Release();}}
  private readonly SemaphoreSlim _gate=new(1);private void Clear(){_timeout?.Cancel();_timeout?.Dispose();_timeout=null;_detach?.Invoke();_detach=null;Player.Stop();_media?.Dispose();_media=null;}
  public void Dispose(){Interlocked.Increment(ref _generation);CancelRetry();_gate.Wait();try{if(_disposed)return;_disposed=true;Clear();Player.Dispose();}finally{_gate.Release();}}
- internal static void CancelQuietly(CancellationTokenSource timer){try{timer.Cancel();}catch(ObjectDisposedException){}}
+ internal static void CancelQuietly(CancellationTokenSource source){try{source.Cancel();}catch(ObjectDisposedException){}}
 }

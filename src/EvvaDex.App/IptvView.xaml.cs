@@ -49,7 +49,7 @@ public partial class IptvView : UserControl
             var visible = _channelGuideRows.Where(e => e.IsVisible && e.DataContext is ChannelRow { Channel.IsLive: true })
                 .Where(e => e.TransformToAncestor(Channels).TransformBounds(new Rect(e.RenderSize)).IntersectsWith(new Rect(Channels.RenderSize)))
                 .Select(e => (ChannelRow)e.DataContext).Distinct().Take(32).ToArray();
-            await LoadChannelRowsAsync(visible);
+            await LoadChannelGuidesAsync(visible);
         };
         Channels.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) =>
         { if (e.VerticalChange != 0 || e.ViewportHeightChange != 0) ScheduleChannelGuide(); }));
@@ -70,7 +70,7 @@ public partial class IptvView : UserControl
         _channelGuideLoading?.Cancel();
     }
 
-    internal async Task LoadChannelRowsAsync(IEnumerable<ChannelRow> rows)
+    internal async Task LoadChannelGuidesAsync(IEnumerable<ChannelRow> rows)
     {
         _channelGuideLoading?.Cancel();
         using var operation = new CancellationTokenSource();
@@ -211,7 +211,7 @@ public partial class IptvView : UserControl
 
     private IptvProviderLibrary? _library;
     private CancellationTokenSource? _seriesLoading;
-    private bool _episodes;
+    private bool _showingEpisodes;
     private string _section = "Live TV";
     private IReadOnlyList<IptvSeason> _seasons = [];
 
@@ -225,14 +225,14 @@ public partial class IptvView : UserControl
 
     private void ClearLibrary()
     {
-        _seriesLoading?.Cancel(); _library = null; _section = "Live TV"; _episodes = false; SeasonArea.Visibility = Visibility.Collapsed; SetSectionButtons();
+        _seriesLoading?.Cancel(); _library = null; _section = "Live TV"; _showingEpisodes = false; SeasonArea.Visibility = Visibility.Collapsed; SetSectionButtons();
     }
 
     private void Section_Click(object sender, RoutedEventArgs e) => SelectSection((string)((Button)sender).Tag);
     private void SelectSection(string section, bool replaceSource = false)
     {
         if (_library is null) return;
-        _seriesLoading?.Cancel(); _section = section; _episodes = false; SeasonArea.Visibility = Visibility.Collapsed; UpdateSearchLabel();
+        _seriesLoading?.Cancel(); _section = section; _showingEpisodes = false; SeasonArea.Visibility = Visibility.Collapsed; UpdateSearchLabel();
         if (section != "Live TV")
         {
             _guideLoading?.Cancel(); _guideChannel = null; _guideItems = []; CurrentPage = "Channels"; RenderGuide();
@@ -247,7 +247,7 @@ public partial class IptvView : UserControl
 
     private async Task ActivateRow(ChannelRow row)
     {
-        if (_section != "Series" || _episodes || _library is null) { PlayRequested?.Invoke(row.Channel); return; }
+        if (_section != "Series" || _showingEpisodes || _library is null) { PlayRequested?.Invoke(row.Channel); return; }
         var selected = _library.Series.FirstOrDefault(s => "show:" + s.Id == row.Channel.TvgId); if (selected is null || _provider is null) return;
         _seriesLoading?.Cancel();
         using var operation = new CancellationTokenSource();
@@ -257,7 +257,7 @@ public partial class IptvView : UserControl
         {
             var loaded = await _providerClient.LoadSeasonsAsync(_provider, selected, operation.Token);
             if (operation.IsCancellationRequested) return;
-            _seasons = loaded; _episodes = true; SearchInput.Clear();
+            _seasons = loaded; _showingEpisodes = true; SearchInput.Clear();
             SeasonArea.Visibility = Visibility.Visible;
             SeasonChoice.ItemsSource = loaded.Select(s => s.Number).ToArray();
             PageTitle.Text = selected.Name;
@@ -356,7 +356,7 @@ public partial class IptvView : UserControl
                 var refreshed = await _providerClient.LoadLibraryAsync(_provider, operation.Token);
                 operation.Token.ThrowIfCancellationRequested();
                 _library = refreshed; ResetGuide(); SetSectionButtons();
-                if (!_episodes) SelectSection(_section);
+                if (!_showingEpisodes) SelectSection(_section);
             }
             else
             {
@@ -688,7 +688,7 @@ public partial class IptvView : UserControl
         if (shown == true) { SourceInput.Text = dialog.FileName; await LoadSourceAsync(dialog.FileName); }
     }
     private void Cancel_Click(object sender, RoutedEventArgs e) => _loading?.Cancel();
-    private void Remove_Click(object sender, RoutedEventArgs e)
+    private void Disconnect_Click(object sender, RoutedEventArgs e)
     {
         _loading?.Cancel();
         if (SaveProvider is not null && !SaveProvider(null))

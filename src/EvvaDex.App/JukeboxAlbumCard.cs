@@ -45,7 +45,7 @@ public sealed class JukeboxAlbumCard : IJukeboxArtworkCard, System.ComponentMode
 
     public bool HasArtwork => ArtworkImage is not null;
 
-    public string Format
+    public string TrackSummary
     {
         get
         {

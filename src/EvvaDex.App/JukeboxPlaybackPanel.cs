@@ -93,9 +93,9 @@ public static class JukeboxPlaybackPanelPresenter
 
     private static (string Title, string Artist) GetDisplay(MediaItem item)
     {
-        var browse = JukeboxBrowseText.Parse(item.Title);
-        var title = FirstUseful(item.TaggedTitle, browse.SongTitle, item.Title, "UNTITLED TRACK");
-        var artist = FirstUseful(item.Artist, browse.Artist, "ARTIST NOT LISTED");
+        var parsed = JukeboxBrowseText.Parse(item.Title);
+        var title = FirstUseful(item.TaggedTitle, parsed.SongTitle, item.Title, "UNTITLED TRACK");
+        var artist = FirstUseful(item.Artist, parsed.Artist, "ARTIST NOT LISTED");
 
         return (title, artist);
     }

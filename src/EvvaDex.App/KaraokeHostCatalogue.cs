@@ -36,20 +36,20 @@ public sealed record KaraokeHostLayoutSettings
 
     public KaraokeHostLayoutSettings Normalize()
     {
-        var heroColumns = NormalizeWeights(
+        var deckColumns = NormalizeWeights(
             [NowSingingRatio, SoundDeskRatio, LyricsPreviewRatio],
             [0.3630573248407643, 0.3184713375796178, 0.3184713375796178]);
-        var railRows = NormalizeWeights(
+        var libraryColumns = NormalizeWeights(
             [SongLibraryRatio, RotationRatio],
             [0.5726495726495727, 0.4273504273504274]);
 
         return this with
         {
-            NowSingingRatio = heroColumns[0],
-            SoundDeskRatio = heroColumns[1],
-            LyricsPreviewRatio = heroColumns[2],
-            SongLibraryRatio = railRows[0],
-            RotationRatio = railRows[1],
+            NowSingingRatio = deckColumns[0],
+            SoundDeskRatio = deckColumns[1],
+            LyricsPreviewRatio = deckColumns[2],
+            SongLibraryRatio = libraryColumns[0],
+            RotationRatio = libraryColumns[1],
             DeckRatio = double.IsFinite(DeckRatio) ? Math.Clamp(DeckRatio, 0.15, 0.80) : 0.30
         };
     }

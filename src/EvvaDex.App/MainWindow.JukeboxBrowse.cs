@@ -431,7 +431,7 @@ public partial class MainWindow
         JukeboxLibrarySummary.Text = $"{album.Album.TrackCount:N0} track(s) ready";
         JukeboxAlbumDetailTitle.Text = album.Title;
         JukeboxAlbumDetailArtist.Text = album.Artist;
-        JukeboxAlbumDetailSummary.Text = album.Format;
+        JukeboxAlbumDetailSummary.Text = album.TrackSummary;
         JukeboxAlbumDetailArtwork.Source = album.ArtworkImage;
         JukeboxRestoreAlbumArtworkButton.Visibility = _artworkOverrides.ContainsKey(album.Album.Key)
             ? Visibility.Visible

@@ -15,8 +15,8 @@ public partial class MediaPlayerView
     private KaraokeSkinOption _skin;
     private bool _settingSkin;
     private bool _focusBeforeCinema;
-    private double _widthBeforeCinema;
-    private double _heightBeforeCinema;
+    private double _minWidthBeforeCinema;
+    private double _minHeightBeforeCinema;
     private double[] _cinemaColumnMinimums;
     private double[] _cinemaRowMinimums;
     private readonly System.Collections.Generic.Dictionary<UIElement, Visibility> _cinemaHiddenElements = new();
@@ -51,8 +51,8 @@ public partial class MediaPlayerView
             OptionsToggle.IsChecked = false;
             _focusBeforeCinema = IsVideoFocused;
             SetFocusVideo(true);
-            _widthBeforeCinema = MinWidth;
-            _heightBeforeCinema = MinHeight;
+            _minWidthBeforeCinema = MinWidth;
+            _minHeightBeforeCinema = MinHeight;
             MinWidth = MinHeight = 0;
             _cinemaColumnMinimums = BodyGrid.ColumnDefinitions.Select(column => column.MinWidth).ToArray();
             _cinemaRowMinimums = BodyGrid.RowDefinitions.Select(row => row.MinHeight).ToArray();
@@ -78,8 +78,8 @@ public partial class MediaPlayerView
         {
             foreach (var (element, visibility) in _cinemaHiddenElements) element.Visibility = visibility;
             _cinemaHiddenElements.Clear();
-            MinWidth = _widthBeforeCinema;
-            MinHeight = _heightBeforeCinema;
+            MinWidth = _minWidthBeforeCinema;
+            MinHeight = _minHeightBeforeCinema;
             for (var i = 0; i < BodyGrid.ColumnDefinitions.Count; i++) BodyGrid.ColumnDefinitions[i].MinWidth = _cinemaColumnMinimums[i];
             for (var i = 0; i < BodyGrid.RowDefinitions.Count; i++) BodyGrid.RowDefinitions[i].MinHeight = _cinemaRowMinimums[i];
             MediaViewFooter.Visibility = Visibility.Visible;

@@ -158,7 +158,7 @@ public partial class PodcastsView
     }
     private void UpdateStorage()
     {
-        try { var roots=Library.Progress.Values.Select(p=>p.DownloadRoot).Where(p=>!string.IsNullOrEmpty(p)).Cast<string>().Append(Library.DownloadFolder).Where(p=>!string.IsNullOrEmpty(p)).Distinct(StringComparer.OrdinalIgnoreCase).Sum(Infrastructure.PodcastDownloads.Usage); Storage.Text=$"Podcast storage: {roots/(1024.0*1024):0.0} MB · {Library.DownloadFolder}"; }
+        try { var usedBytes=Library.Progress.Values.Select(p=>p.DownloadRoot).Where(p=>!string.IsNullOrEmpty(p)).Cast<string>().Append(Library.DownloadFolder).Where(p=>!string.IsNullOrEmpty(p)).Distinct(StringComparer.OrdinalIgnoreCase).Sum(Infrastructure.PodcastDownloads.Usage); Storage.Text=$"Podcast storage: {usedBytes/(1024.0*1024):0.0} MB · {Library.DownloadFolder}"; }
         catch { Storage.Text="Podcast storage unavailable. Choose an accessible download folder."; }
     }
     public sealed record EpisodeRow(PodcastEpisode Episode,string State) { public override string ToString() => Episode.Title; }

@@ -19,16 +19,16 @@ public sealed class QuickSetupTestTone : ISampleProvider
     }
     public int Read(Span<float> buffer)
     {
-        var frames = Math.Min(buffer.Length, Frames * 2 - _sample);
-        for (var channel = 0; channel < frames; channel++)
+        var samples = Math.Min(buffer.Length, Frames * 2 - _sample);
+        for (var i = 0; i < samples; i++)
         {
             var t = _sample / 2 / (double)SampleRate;
             var segment = t < .6 ? t : t - .6;
             var envelope = Math.Clamp(Math.Min(segment / .025, (.48 - segment) / .04), 0, 1);
-            buffer[channel] = PeakLimit * (float)(envelope * Math.Sin(2 * Math.PI * (t < .6 ? 440 : 660) * segment));
+            buffer[i] = PeakLimit * (float)(envelope * Math.Sin(2 * Math.PI * (t < .6 ? 440 : 660) * segment));
             _sample++;
         }
-        return frames;
+        return samples;
     }
 }
 

@@ -29,7 +29,7 @@ public partial class RadioView : UserControl
     private RadioQuery _query = new("GB", null, null, 0);
     private CancellationTokenSource? _request;
     private RadioStation? _current, _editing;
-    private bool _active, _suppress, _muted;
+    private bool _active, _suppressSearchReload, _muted;
     private string? _rememberedPlaying;
 
     public event Action<RadioStation>? PlayRequested;
@@ -114,13 +114,13 @@ public partial class RadioView : UserControl
     private void ArrangeSkin(double? width = null, double? height = null)
     {
         if (NowPanel is null) return;
-        var area = width ?? ActualWidth;
-        var viewport = height ?? ActualHeight;
-        bool compactHeight = viewport > 0 && viewport < 600;
-        bool twoColumn = area >= 1320
-            && (viewport >= 580) && (SkinId != "classic-tuner" || viewport < 850)
-            || compactHeight && area >= 1080;
-        bool compactPanel = compactHeight || (twoColumn && SkinId != "studio" && viewport < 750);
+        var availableWidth = width ?? ActualWidth;
+        var availableHeight = height ?? ActualHeight;
+        bool compactHeight = availableHeight > 0 && availableHeight < 600;
+        bool twoColumn = availableWidth >= 1320
+            && (availableHeight >= 580) && (SkinId != "classic-tuner" || availableHeight < 850)
+            || compactHeight && availableWidth >= 1080;
+        bool compactPanel = compactHeight || (twoColumn && SkinId != "studio" && availableHeight < 750);
         NowPanel.Padding = new Thickness(compactPanel ? 8 : 18);
         TunerArtwork.Height = compactHeight ? 48 : 65;
         TunerPanel.Visibility = SkinId == "classic-tuner" && !compactHeight ? Visibility.Visible : Visibility.Collapsed;
@@ -137,7 +137,7 @@ public partial class RadioView : UserControl
         Grid.SetColumnSpan(TransportPanel, twoColumn ? 2 : 1);
         TransportPanel.Margin = twoColumn ? new(0, compactPanel ? 6 : 16, 0, 0) : new(18, 0, 0, 0);
         Grid.SetColumnSpan(DeckArtwork, twoColumn ? 2 : 1);
-        DeckArtwork.Height = compactHeight ? 38 : SkinId == "tape-deck" ? twoColumn ? Math.Clamp(viewport - 550, 80, 150) : 62 : twoColumn ? 38 : 12;
+        DeckArtwork.Height = compactHeight ? 38 : SkinId == "tape-deck" ? twoColumn ? Math.Clamp(availableHeight - 550, 80, 150) : 62 : twoColumn ? 38 : 12;
         DeckArtwork.Margin = new(0, compactHeight ? 6 : 12, 0, 0);
         NowLogoFrame.Width = NowLogoFrame.Height = compactPanel ? 48 : twoColumn ? 92 : 62;
         PlayingName.FontSize = compactPanel ? 18 : twoColumn ? 24 : 21;
@@ -240,13 +240,13 @@ public partial class RadioView : UserControl
         if ((string)((Button)sender).Tag == "Search") { SearchBox.Focus(); return; }
         _view = (string)((Button)sender).Tag; _categoryName = "";
         _query = new(_view == "UK" ? "GB" : null, null, null);
-        _suppress = true; SearchBox.Clear(); _suppress = false;
+        _suppressSearchReload = true; SearchBox.Clear(); _suppressSearchReload = false;
         Editor.Visibility = Visibility.Collapsed;
         if (_view == "Search") SearchBox.Focus();
         _ = LoadAsync();
     }
 
-    private void Search_Changed(object sender, TextChangedEventArgs e) { if (!_suppress && IsInitialized) _ = LoadAsync(debounce: true); }
+    private void Search_Changed(object sender, TextChangedEventArgs e) { if (!_suppressSearchReload && IsInitialized) _ = LoadAsync(debounce: true); }
     private void Clear_Click(object sender, RoutedEventArgs e) => SearchBox.Clear();
     private void Refresh_Click(object sender, RoutedEventArgs e) => _ = LoadAsync(refresh: true);
     private void Back_Click(object sender, RoutedEventArgs e)
@@ -341,7 +341,7 @@ public partial class RadioView : UserControl
         var id = _editing?.Id ?? "custom:" + Guid.NewGuid().ToString("N");
         var station = new RadioStation(id, name, stream) { Custom = true, Logo = logo, Tags = RadioStation.Text(StationTag.Text, 200) };
         if (!_library.SaveCustom(station)) { EditorStatus.Text = "Your 200 custom stations are full. Remove one first."; return; }
-        Save(); Editor.Visibility = Visibility.Collapsed; _view = "My Stations"; _categoryName = ""; _suppress = true; SearchBox.Clear(); _suppress = false; _ = LoadAsync();
+        Save(); Editor.Visibility = Visibility.Collapsed; _view = "My Stations"; _categoryName = ""; _suppressSearchReload = true; SearchBox.Clear(); _suppressSearchReload = false; _ = LoadAsync();
     }
 
     private void Remove_Click(object sender, RoutedEventArgs e)

@@ -250,8 +250,7 @@ public partial class StageWindow : Window
 
         // Match the owner's device rather than merely the primary flag and
         // use the first other screen as the stage display.
-        var ownerHandle = new WindowInteropHelper(owner).Handle;
-        var ownerScreen = WinFormsScreen.FromHandle(ownerHandle);
+        var ownerScreen = WinFormsScreen.FromHandle(new WindowInteropHelper(owner).Handle);
         var stageScreen = WinFormsScreen.AllScreens.FirstOrDefault(
             screen => !string.Equals(
                 screen.DeviceName,
