@@ -385,7 +385,7 @@ public partial class MainWindow : Window
         new("neon-midnight", "Neon Midnight", "Modern neon party",
             "Black glass with cyan and magenta light for a livelier party atmosphere.",
             "#02040A", "#060914", "#060A14", "#0D1320", "#FF2EAD", "#00D8FF", "#F4F7FF", "#8F9BB0", "#020309",
-            18, "Segoe UI", "EvvaDex", "neon", "JukeboxNeonConceptCardTemplate", true, false,
+            18, "Segoe UI", "EvvaDex", "neon", "JukeboxNeonCardTemplate", true, false,
             250, 300, 2, true, 0m),
         new("walnut-brass", "Walnut & Brass", "Premium home and pub",
             "Warm walnut, aged brass and cream labels for an elegant traditional room.",
