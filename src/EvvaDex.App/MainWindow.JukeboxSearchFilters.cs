@@ -365,17 +365,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        _updatingJukeboxSearch = true;
-        try
-        {
-            JukeboxArtistSearchBox?.Clear();
-            JukeboxTitleSearchBox?.Clear();
-            JukeboxNeonSearchBox?.Clear();
-        }
-        finally
-        {
-            _updatingJukeboxSearch = false;
-        }
+        ClearJukeboxSearchBoxes();
 
         _jukeboxLetterFilter = filter;
         _jukeboxNeonQuickGenre = null;
@@ -394,17 +384,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        _updatingJukeboxSearch = true;
-        try
-        {
-            JukeboxArtistSearchBox?.Clear();
-            JukeboxTitleSearchBox?.Clear();
-            JukeboxNeonSearchBox?.Clear();
-        }
-        finally
-        {
-            _updatingJukeboxSearch = false;
-        }
+        ClearJukeboxSearchBoxes();
 
         _jukeboxGenreFilter = filter;
         _jukeboxNeonQuickGenre = null;
